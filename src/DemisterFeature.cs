@@ -64,7 +64,7 @@ namespace BELROLIA.RootboundWitch
                 new Piece.Requirement { m_resItem = root, m_amount = 3, m_recover = true }
             };
 
-            if (!ItemManager.Instance.AddRecipe(new CustomRecipe(recipe, fixedRecipe: false, fixedQuality: false)))
+            if (!ItemManager.Instance.AddRecipe(new CustomRecipe(recipe, fixReference: false, fixRequirementReferences: false)))
                 throw new InvalidOperationException("Jotunn rejected Recipe_RootboundWisp");
         }
     }

@@ -316,6 +316,36 @@ namespace BELROLIA.RootboundWitch
                 "Health returned by each Rootbound Crook secondary Elder vine that connects.");
             CrookboundFieldLifeStealFraction = Config.Bind("03 - Balance", "Crookbound field lifesteal fraction", 0.2f,
                 "Fraction of each allied retaliation root's outgoing damage returned to the Rootbound wearer.");
+            TearboundLightningRadius = Config.Bind("03 - Balance", "Tearbound lightning radius", 25f,
+                "Radius in metres of the historical Tearbound red-lightning storm's golden-angle spiral. At least 3. Retained so existing configuration files remain readable.");
+            TearboundLightningCount = Config.Bind("03 - Balance", "Tearbound lightning strikes", 24,
+                "Red Obliterator strikes in one historical Tearbound lightning storm, 0.12 seconds apart. Limited to 1-48.");
+            TearboundLightningDamage = Config.Bind("03 - Balance", "Tearbound lightning damage", 110f,
+                "Lightning damage of each Tearbound red-lightning strike at quality one; each quality adds 10.");
+            TearboundFireDamage = Config.Bind("03 - Balance", "Tearbound fire damage", 110f,
+                "Fire damage of each Tearbound red-lightning strike at quality one; each quality adds 10.");
+            TearboundSpiritDamage = Config.Bind("03 - Balance", "Tearbound spirit damage", 15f,
+                "Spirit damage of each Tearbound red-lightning strike at quality one; each quality adds 10.");
+            TearboundBluntDamage = Config.Bind("03 - Balance", "Tearbound blunt damage", 20f,
+                "Blunt damage of each Tearbound red-lightning strike at quality one; each quality adds 10.");
+            TearboundPierceDamage = Config.Bind("03 - Balance", "Tearbound pierce damage", 20f,
+                "Pierce damage of each Tearbound red-lightning strike at quality one; each quality adds 10.");
+            TearboundLightningEitr = Config.Bind("03 - Balance", "Tearbound lightning eitr", 65f,
+                "Eitr paid for the historical Tearbound fireblast; its troll meteor costs twice this. Retained so existing configuration files remain readable.");
+            TearboundTrollHealth = Config.Bind("03 - Balance", "Tearbound troll health", 1600f,
+                "Minimum base health of the historical friendly Tearbound troll before its creature level multiplier.");
+            TearboundTrollLevel = Config.Bind("03 - Balance", "Tearbound troll level", 3,
+                "Creature level of the historical friendly Tearbound troll. Three is the vanilla two-star combat tier.");
+            CharredMeteorCount = Config.Bind("03 - Balance", "Charred meteor count", 10,
+                "Yagluth meteors in one historical Charred meteor storm, 0.5 seconds apart at 30 m/s, each dealing twice the staff's damage. Limited to 1-24.");
+            CharredMeteorRadius = Config.Bind("03 - Balance", "Charred meteor radius", 15f,
+                "Radius in metres across which the historical Charred meteor storm spreads around the aimed point.");
+            CharredHexenFireDamage = Config.Bind("03 - Balance", "Charred Root Hexen fire damage", 110f,
+                "Fire damage of the Charred Root's Hexen magic ball at quality one, beside its 110 lightning, 15 spirit and 20 chop; each quality adds 10.");
+            CharredHexenEitr = Config.Bind("03 - Balance", "Charred Root Hexen eitr", 35f,
+                "Eitr paid for each Charred Root Hexen magic ball.");
+            CharredEmptyMeteorEitr = Config.Bind("03 - Balance", "Charred Root empty meteor eitr", 65f,
+                "Eitr paid for the Charred Root's summon-free Trollstav delivery meteor, whose native impact deals 50 raw + 100 chop + 100 pickaxe + 300 fire.");
             DraconicFissureEitr = Config.Bind("03 - Balance", "Draconic Crook fissure eitr", 95f,
                 "Eitr paid for one exact Fader grausten-fissure sequence.");
             DraconicMeteorEitr = Config.Bind("03 - Balance", "Draconic Crook meteor eitr", 140f,

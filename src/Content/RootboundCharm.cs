@@ -79,7 +79,7 @@ internal static class RootboundCharm
             Requirement("Entrails", 10), Requirement("TrophyDraugr", 1),
             Requirement("AncientSeed", 3), Requirement("FineWood", 8)
         };
-        if (!ItemManager.Instance.AddRecipe(new CustomRecipe(recipe, fixReference: false, fixReqItemReferences: false)))
+        if (!ItemManager.Instance.AddRecipe(new CustomRecipe(recipe, fixReference: false, fixRequirementReferences: false)))
         {
             throw new System.InvalidOperationException("Jotunn rejected Recipe_RootboundCharm");
         }

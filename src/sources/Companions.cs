@@ -70,7 +70,7 @@ namespace BELROLIA.RootboundWitch
             _companion = PrefabManager.Instance.CreateClonedPrefab(CompanionPrefab, source);
             var character = _companion.GetComponent<Character>(); var ai = _companion.GetComponent<MonsterAI>();
             character.m_name = "$enemy_rootbound_morgen";
-            character.m_faction = Character.Faction.PlayerSpawn;
+            character.m_faction = Character.Faction.PlayerSpawned;
             ai.m_fleeIfLowHealth = 0f; ai.m_fleeIfHurtWhenTargetCantBeReached = false;
             ai.m_viewRange = Mathf.Max(ai.m_viewRange, 65f); ai.m_hearRange = Mathf.Max(ai.m_hearRange, 45f);
             ai.m_alertRange = Mathf.Max(ai.m_alertRange, 50f); ai.m_maxChaseDistance = Mathf.Max(ai.m_maxChaseDistance, 90f);
@@ -132,7 +132,7 @@ namespace BELROLIA.RootboundWitch
         private void Configure(Player owner)
         {
             if (_ai != null) { _ai.MakeTame(); _ai.SetFollowTarget(owner.gameObject); _ai.SetDespawnInDay(false); }
-            if (_character != null) _character.m_faction = Character.Faction.PlayerSpawn;
+            if (_character != null) _character.m_faction = Character.Faction.PlayerSpawned;
             if (_character != null && _view != null && _view.GetZDO() != null && _view.IsOwner() && !_view.GetZDO().GetBool(ConfiguredKey, false)) { _character.SetLevel(3); _character.SetHealth(_character.GetMaxHealth()); _view.GetZDO().Set(ConfiguredKey, true); }
         }
         private long OwnerId() { if (_view != null && _view.GetZDO() != null) { long stored = _view.GetZDO().GetLong(OwnerKey, 0L); if (stored != 0L) _ownerId = stored; } return _ownerId; }

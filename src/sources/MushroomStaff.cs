@@ -43,7 +43,7 @@ namespace BELROLIA.RootboundWitch
             var sourceShared = source.GetComponent<ItemDrop>().m_itemData.m_shared;
             if (sourceShared.m_attack == null) throw new System.InvalidOperationException("Mycelial Crook has no live projectile-cast architecture.");
             var sourceVisual = ReclaimedStaffVisual.CaptureSource(source);
-            string itemPrefabName = ReclaimedStaffVisual.CreateIsolatedItemPrefab(source, "MycelialCrook"); var item = new CustomItem(itemPrefabName, true);
+            GameObject itemPrefab = ReclaimedStaffVisual.CreateIsolatedItemPrefab(source, "MycelialCrook"); var item = new CustomItem(itemPrefab, true);
             ItemDrop.ItemData.SharedData shared = item.ItemDrop.m_itemData.m_shared;
             shared.m_name = "$item_mycelial_crook"; shared.m_description = "$item_mycelial_crook_desc";
             shared.m_maxQuality = 1; shared.m_skillType = Skills.SkillType.ElementalMagic;

@@ -181,7 +181,7 @@ namespace BELROLIA.RootboundWitch
                 "per-owner quality cap of one through four souls.");
         }
 
-        internal static bool IsNorthernVengeanceShieldAttack(Attack attack)
+        internal static bool IsNorthernVengeanceShieldAttack(this Attack attack)
         {
             // Only the secondary cast shares the Staff of Protection's projectile.
             return attack != null &&
@@ -190,7 +190,7 @@ namespace BELROLIA.RootboundWitch
                 RootboundState.HasPrefab(AttackWeapon(attack), NorthernVengeancePrefab);
         }
 
-        internal static void PrepareNorthernVengeanceShieldAttack(Attack attack)
+        internal static void PrepareNorthernVengeanceShieldAttack(this Attack attack)
         {
             ItemDrop.ItemData weapon = AttackWeapon(attack);
             if (weapon == null || weapon.m_shared == null ||
@@ -210,19 +210,19 @@ namespace BELROLIA.RootboundWitch
             AttackWeapon(attack) = ability;
         }
 
-        internal static bool IsVanillaAttack(Attack attack)
+        internal static bool IsVanillaAttack(this Attack attack)
         {
             return attack != null &&
                 RootboundState.HasPrefab(AttackWeapon(attack), VanillaSpiritCallerPrefab);
         }
 
-        internal static bool IsSoulAttack(Attack attack)
+        internal static bool IsSoulAttack(this Attack attack)
         {
             return attack != null &&
                 RootboundState.HasPrefab(AttackWeapon(attack), "SoulCaller");
         }
 
-        internal static void PrepareVanillaSpawn(Attack attack)
+        internal static void PrepareVanillaSpawn(this Attack attack)
         {
             var player = AttackCharacter(attack) as Player;
             if (RootboundSummonRecall.HasLocalAttackAuthority(player) &&
@@ -232,7 +232,7 @@ namespace BELROLIA.RootboundWitch
             }
         }
 
-        internal static bool PrepareSoulSpawn(Attack attack)
+        internal static bool PrepareSoulSpawn(this Attack attack)
         {
             var player = AttackCharacter(attack) as Player;
             if (!RootboundSummonRecall.HasLocalAttackAuthority(player) ||

@@ -1,0 +1,88 @@
+// Stand-in for Jotunn.Entities (CustomItem, CustomPrefab, CustomRecipe, CustomStatusEffect) and the Jotunn namespaces src/ imports.
+using Jotunn.Managers;
+using UnityEngine;
+
+namespace Jotunn.Entities
+{
+    public class CustomItem
+    {
+        public CustomItem(string name, string basePrefabName)
+        {
+            ItemPrefab = PrefabManager.Instance.CreateClonedPrefab(name, basePrefabName);
+            ItemDrop = ItemPrefab ? ItemPrefab.GetComponent<ItemDrop>() : null;
+        }
+
+        public CustomItem(string name, bool addZNetView)
+        {
+            ItemPrefab = PrefabManager.Instance.CreateEmptyPrefab(name, addZNetView);
+            ItemDrop = ItemPrefab.AddComponent<ItemDrop>();
+            ItemDrop.m_itemData ??= new ItemDrop.ItemData();
+            ItemDrop.m_itemData.m_shared ??= new ItemDrop.ItemData.SharedData();
+            ItemDrop.m_itemData.m_shared.m_name = name;
+        }
+
+        public CustomItem(GameObject itemPrefab, bool fixReference)
+        {
+            ItemPrefab = itemPrefab;
+            ItemDrop = itemPrefab ? itemPrefab.GetComponent<ItemDrop>() : null;
+            FixReference = fixReference;
+        }
+
+        public GameObject ItemPrefab { get; }
+        public ItemDrop ItemDrop { get; }
+        public bool FixReference { get; }
+    }
+
+    public class CustomPrefab
+    {
+        public CustomPrefab(GameObject prefab, bool fixReference)
+        {
+            Prefab = prefab;
+            FixReference = fixReference;
+        }
+
+        public GameObject Prefab { get; }
+        public bool FixReference { get; }
+    }
+
+    public class CustomRecipe
+    {
+        public CustomRecipe(Recipe recipe, bool fixReference, bool fixRequirementReferences)
+        {
+            Recipe = recipe;
+            FixReference = fixReference;
+            FixRequirementReferences = fixRequirementReferences;
+        }
+
+        public Recipe Recipe { get; }
+        public bool FixReference { get; }
+        public bool FixRequirementReferences { get; }
+    }
+
+    public class CustomStatusEffect
+    {
+        public CustomStatusEffect(StatusEffect statusEffect, bool fixReference)
+        {
+            StatusEffect = statusEffect;
+            FixReference = fixReference;
+        }
+
+        public StatusEffect StatusEffect { get; }
+        public bool FixReference { get; }
+    }
+}
+
+namespace Jotunn.Configs
+{
+    public class ItemConfig { }
+}
+
+namespace Jotunn.Extensions
+{
+    public static class GameObjectExtensions { }
+}
+
+namespace Jotunn.Utils
+{
+    public static class AssetUtils { }
+}
