@@ -75,60 +75,47 @@ internal static class RootboundContent
         if (_registered)
             return;
         _registered = true;
-        int failed = 0;
-        void Step(string label, ConfigEntry<bool> setting, Action register)
+        void Step(ConfigEntry<bool> setting, Action register)
         {
-            if (setting != null && !setting.Value)
-                return;
-            try { register(); }
-            catch (Exception exception)
-            {
-                failed++;
-                RootboundWitchPlugin.Log.LogError(label + " was not registered: " + exception);
-            }
+            if (setting == null || setting.Value)
+                register();
         }
 
-        Step("Rootbound armour", RootboundWitchPlugin.EnableArmour, RegisterArmour);
-        Step("Rootbound armour retaliation", RootboundWitchPlugin.EnableArmour, CrookboundRootStaff.RegisterArmourRetaliation);
-        Step("Petrified tools", RootboundWitchPlugin.EnablePetrifiedTools, RegisterPetrifiedTools);
-        Step("Rootbound Crook", RootboundWitchPlugin.EnableStaff, RegisterRootboundCrook);
-        Step("Frosted Root", RootboundWitchPlugin.EnableStaff, RegisterFrostedRoot);
-        Step("Mycelial Crook", RootboundWitchPlugin.EnableMushroomStaff, RootboundMushroomStaff.Register);
-        Step("Crookbound Root", RootboundWitchPlugin.EnableStaff, CrookboundRootStaff.Register);
-        Step("Charred Root", RootboundWitchPlugin.EnableStaff, TearboundTrollstav.Register);
-        Step("Forest eitr foods", RootboundWitchPlugin.EnableFoods, RegisterFoods);
-        Step("Communion Mead", RootboundWitchPlugin.EnableFoods, RootboundCommunionMead.Register);
-        Step("Kvastur scroll", RootboundWitchPlugin.EnableKvasturScroll, RootboundKvasturScroll.Register);
-        Step("Galdr Charter", RootboundWitchPlugin.EnableGaldrCharter, RootboundGaldrCharter.Register);
-        Step("Rootbound charm", RootboundWitchPlugin.EnableCharm, RootboundCharm.Register);
-        Step("Rootbound Wisp", RootboundWitchPlugin.EnableRootboundWisp, RootboundWisp.Register);
-        Step("Moder companion", RootboundWitchPlugin.EnableModerCompanion, RootboundModerCompanion.Register);
-        Step("Greydwarf warband scroll", RootboundWitchPlugin.EnableGreydwarfWarbandScroll, RootboundGreydwarfWarbandScroll.Register);
-        Step("Gjall aerostat", RootboundWitchPlugin.EnableGjallAerostat, RootboundGjallAerostat.Register);
-        Step("Draconic Crook", RootboundWitchPlugin.EnableDraconicCrook, DraconicCrook.Register);
-        Step("Rootbound Fang", RootboundWitchPlugin.EnableRootboundFang, RootboundFang.Register);
-        Step("Morgen companion", RootboundWitchPlugin.EnableMorgenCompanion, RootboundMorgenCompanion.Register);
-        Step("Spirit Caller QOL", RootboundWitchPlugin.EnableSpiritCallerQol, SpiritCallerExtensions.RegisterVanillaQol);
-        Step("Soul Caller", RootboundWitchPlugin.EnableSoulCaller, SpiritCallerExtensions.RegisterSoulCaller);
-        Step("Northern Vengeance shield", RootboundWitchPlugin.EnableNorthernVengeanceShield, SpiritCallerExtensions.RegisterNorthernVengeanceShield);
-        Step("Rootbound Overgrowth", RootboundWitchPlugin.EnableOvergrowthCape, RootboundOvergrowthCape.Register);
+        Step(RootboundWitchPlugin.EnableArmour, RegisterArmour);
+        Step(RootboundWitchPlugin.EnableArmour, CrookboundRootStaff.RegisterArmourRetaliation);
+        Step(RootboundWitchPlugin.EnablePetrifiedTools, RegisterPetrifiedTools);
+        Step(RootboundWitchPlugin.EnableStaff, RegisterRootboundCrook);
+        Step(RootboundWitchPlugin.EnableStaff, RegisterFrostedRoot);
+        Step(RootboundWitchPlugin.EnableMushroomStaff, RootboundMushroomStaff.Register);
+        Step(RootboundWitchPlugin.EnableStaff, CrookboundRootStaff.Register);
+        Step(RootboundWitchPlugin.EnableStaff, TearboundTrollstav.Register);
+        Step(RootboundWitchPlugin.EnableFoods, RegisterFoods);
+        Step(RootboundWitchPlugin.EnableFoods, RootboundCommunionMead.Register);
+        Step(RootboundWitchPlugin.EnableKvasturScroll, RootboundKvasturScroll.Register);
+        Step(RootboundWitchPlugin.EnableGaldrCharter, RootboundGaldrCharter.Register);
+        Step(RootboundWitchPlugin.EnableCharm, RootboundCharm.Register);
+        Step(RootboundWitchPlugin.EnableRootboundWisp, RootboundWisp.Register);
+        Step(RootboundWitchPlugin.EnableModerCompanion, RootboundModerCompanion.Register);
+        Step(RootboundWitchPlugin.EnableGreydwarfWarbandScroll, RootboundGreydwarfWarbandScroll.Register);
+        Step(RootboundWitchPlugin.EnableGjallAerostat, RootboundGjallAerostat.Register);
+        Step(RootboundWitchPlugin.EnableDraconicCrook, DraconicCrook.Register);
+        Step(RootboundWitchPlugin.EnableRootboundFang, RootboundFang.Register);
+        Step(RootboundWitchPlugin.EnableMorgenCompanion, RootboundMorgenCompanion.Register);
+        Step(RootboundWitchPlugin.EnableSpiritCallerQol, SpiritCallerExtensions.RegisterVanillaQol);
+        Step(RootboundWitchPlugin.EnableSoulCaller, SpiritCallerExtensions.RegisterSoulCaller);
+        Step(RootboundWitchPlugin.EnableNorthernVengeanceShield, SpiritCallerExtensions.RegisterNorthernVengeanceShield);
+        Step(RootboundWitchPlugin.EnableOvergrowthCape, RootboundOvergrowthCape.Register);
         Sprite icon = StatusIcon();
-        Step("Rootbound network state", null, () => RootboundNetworkState.Register(icon));
-        Step("Rootbound aura", null, () => RootboundAura.Register(icon));
-        Step("StaffFireball guard", null, () => StaffFireballVisualGuard.RestorePrefab("content registration"));
-        RootboundWitchPlugin.Log.LogInfo(RootboundWitchPlugin.PluginName + " content registered" +
-            (failed > 0 ? "; " + failed + " module(s) failed, see the errors above." : "."));
+        Step(null, () => RootboundNetworkState.Register(icon));
+        Step(null, () => RootboundAura.Register(icon));
+        Step(null, () => StaffFireballVisualGuard.RestorePrefab("content registration"));
+        RootboundWitchPlugin.Log.LogInfo(RootboundWitchPlugin.PluginName + " content registered.");
     }
 
     internal static void RegisterDeferredItemContent()
     {
-        if (!RootboundWitchPlugin.EnableGaldrCharter.Value)
-            return;
-        try { RootboundMeatReclamation.Register(); }
-        catch (Exception exception)
-        {
-            RootboundWitchPlugin.Log.LogError("Charter meat reclamation was not registered: " + exception);
-        }
+        if (RootboundWitchPlugin.EnableGaldrCharter.Value)
+            RootboundMeatReclamation.Register();
     }
 
     private static void RegisterArmour()

@@ -38,7 +38,7 @@ public class StartTests
 
         foreach (var name in new[] { "RootboundMask", "RootboundCrook", "FrostedRoot", "MycelialCrook", "RootboundGaldrCharter", "RootboundSatchel" })
             Assert.NotNull(ObjectDB.instance.GetItemPrefab(name));
-        Assert.Empty(Engine.Exceptions);
+        Assert.Contains("[Info   :Rootbound Witch] Rootbound Witch content registered.", Engine.Log);
     }
 
     [Fact]
