@@ -34,11 +34,18 @@ public class VisualTests
     private static float Stature => RootboundWitchPlugin.FullSetVisualScale.Value;
     private static void Frames() => Engine.Run(0.9f);
 
-    private static void AtWorkbench()
+    // A workbench before the player's eyes, used with "Use"; taken away again at the end of the test.
+    private static IDisposable AtWorkbench()
     {
-        Play.Spawn<CraftingStation>("piece_workbench", new Vector3(0f, 1.2f, 1.5f));
+        var bench = Play.Spawn<CraftingStation>("piece_workbench", new Vector3(0f, 1.2f, 1.5f));
         Play.Press("Use");
-        Assert.NotNull(Play.Me.GetCurrentCraftingStation());
+        Assert.Same(bench, Play.Me.GetCurrentCraftingStation());
+        return new Leave(bench.gameObject);
+    }
+
+    private sealed record Leave(GameObject Bench) : IDisposable
+    {
+        public void Dispose() => UnityEngine.Object.DestroyImmediate(Bench);
     }
 
     // Gives exactly the bill the game asks at that quality, crafts or upgrades, and returns the bill; none of it may be left.
@@ -70,7 +77,7 @@ public class VisualTests
     public void PetrifiedToolsCraftedAtTheWorkbenchCarryTheirTreatment()
     {
         var me = Play.Reset();
-        AtWorkbench();
+        using var bench = AtWorkbench();
         var colours = new List<Color>();
         foreach (var (tool, donor) in new[] { ("PetrifiedRootPick", "PickaxeAntler"), ("PetrifiedRootAxe", "AxeFlint") })
         {
@@ -214,7 +221,7 @@ public class VisualTests
     public void SatchelIsCraftedAndUpgradedThroughBackpacks()
     {
         var me = Play.Reset();
-        AtWorkbench();
+        using var bench = AtWorkbench();
         var steps = new[]
         {
             (new Dictionary<string, int> { ["Entrails"] = 8, ["TrophyDraugr"] = 1, ["LeatherScraps"] = 6, ["FineWood"] = 4 }, (4, 3)),
