@@ -41,11 +41,14 @@ public static class Play
         }
         foreach (var se in me.GetSEMan().GetStatusEffects().ToArray()) me.GetSEMan().RemoveStatusEffect(se.NameHash(), true);
         HarmonyLib.Traverse.Create(me).Field("m_foods").Method("Clear").GetValue();
+        me.SetMoveDir(Vector3.zero);
+        me.StopMovementXZ();
         me.transform.position = Vector3.zero;
         me.SetCraftingStation(null);
         MessageHud.instance.m_shown.Clear();
         Engine.Run(0.1f);
         me.SetHealth(me.GetMaxHealth());
+        HarmonyLib.Traverse.Create(me).Field("m_stamina").SetValue(me.GetMaxStamina());
         return me;
     }
 

@@ -227,7 +227,7 @@ public class Player : Humanoid
     {
         if (!CanConsumeItem(item, checkWorldLevel)) return false;
         var shared = item.m_shared;
-        if ((shared.m_food > 0f || shared.m_foodStamina > 0f || shared.m_foodEitr > 0f) && !EatFood(item)) return false;
+        if (shared.m_food > 0f && !EatFood(item)) return false;
         if (shared.m_consumeStatusEffect) m_seman.AddStatusEffect(shared.m_consumeStatusEffect, true);
         inventory.RemoveOneItem(item);
         return true;

@@ -41,7 +41,7 @@ namespace BELROLIA.RootboundWitch
                 (RootboundState.IsDvergerMarked(secondPlayer) &&
                     RootboundState.IsDverger(a));
             if (dvergerKinship) {
-                __result = true;
+                __result = false;
                 return false;
             }
             bool greydwarfAlliance =
