@@ -9,6 +9,11 @@ public class TransformationTests : System.IDisposable
 {
     private readonly System.Collections.Generic.List<GameObject> _placed = new();
 
+    private static Player Me => Play.Me;
+    private static bool Has(Character c, string effect) => c.GetSEMan().HaveStatusEffect(effect.GetStableHashCode());
+    private static bool Shown(string text) => MessageHud.instance.m_shown.Contains(text);
+    private static int Count(string prefab) => Me.GetInventory().CountItems(ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
+
     public void Dispose()
     {
         foreach (var go in _placed) Object.DestroyImmediate(go);
@@ -21,13 +26,15 @@ public class TransformationTests : System.IDisposable
         return go;
     }
 
-    // Another player nearby: it puts on the full set in its own game (as the local player there), which publishes its state in its ZDO.
+    // Another player nearby whose state reaches this game only through its ZDO: in its own game (as the local player there)
+    // it puts on the full set, which the mod publishes; here its equipment is unknown.
     private static Player Peer(Vector3 position, int fullSetQuality)
     {
         var me = Me;
         var peer = World.SpawnPlayer(position);
         if (fullSetQuality > 0) Play.WearFullSet(fullSetQuality);
         Engine.Run(1f);
+        foreach (var item in peer.GetInventory().GetAllItems().ToArray()) peer.UnequipItem(item, false);
         Player.m_localPlayer = me;
         peer.GetComponent<ZNetView>().GetZDO().SetOwner(ZNet.NewRemoteUID());
         return peer;
@@ -41,11 +48,6 @@ public class TransformationTests : System.IDisposable
         Engine.Run(1f);
         return Me.GetStamina() - start;
     }
-
-    private static Player Me => Play.Me;
-    private static bool Has(Character c, string effect) => c.GetSEMan().HaveStatusEffect(effect.GetStableHashCode());
-    private static bool Shown(string text) => MessageHud.instance.m_shown.Contains(text);
-    private static int Count(string prefab) => Me.GetInventory().CountItems(ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
 
     private static bool Eat(string prefab)
     {
@@ -127,7 +129,7 @@ public class TransformationTests : System.IDisposable
     }
 
     [Fact]
-    public void J27_TheFullSetRefusesMetalAndMeatAndBurnsEasier()
+    public void J27_TheFullSetRefusesMetalAndMeat()
     {
         Play.Reset();
         var axe = Play.Wear("AxeBronze");
