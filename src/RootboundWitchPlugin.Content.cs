@@ -137,6 +137,7 @@ namespace BELROLIA.RootboundWitch
                     hand.m_craftingStation = null;
                     hand.m_repairStation = null;
                     hand.m_minStationLevel = 1;
+                    hand.m_resources = source.m_resources;
                     HandRecipes[instanceId] = hand;
                 }
 
