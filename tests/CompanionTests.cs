@@ -195,7 +195,7 @@ public class CompanionTests
         Companion(gjall, me, "Gjall", 1, 3000f);
         Assert.Equal(0.5f * ZNetScene.instance.GetPrefab("Gjall").transform.localScale.x, gjall.transform.localScale.x);
 
-        me.transform.position = new Vector3(gjall.transform.position.x, 0f, gjall.transform.position.z);
+        Play.Hold("Forward", 2.5f);
         me.SetLookDir(Vector3.up);
         Play.Press("Use");
         Assert.True(gjall.GetComponent<Tameable>().HaveRider());
