@@ -2,7 +2,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using BELROLIA.RootboundWitch;
-using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -15,7 +14,6 @@ public class CompanionTests
     private static Player Fresh()
     {
         var me = Play.Reset();
-        Traverse.Create(me).Field("m_uniqueKeys").Method("Clear").GetValue();
         me.SetLookDir(Vector3.forward);
         return me;
     }

@@ -41,6 +41,7 @@ public static class Play
         }
         foreach (var se in me.GetSEMan().GetStatusEffects().ToArray()) me.GetSEMan().RemoveStatusEffect(se.NameHash(), true);
         HarmonyLib.Traverse.Create(me).Field("m_foods").Method("Clear").GetValue();
+        HarmonyLib.Traverse.Create(me).Field("m_uniqueKeys").Method("Clear").GetValue();
         me.transform.position = Vector3.zero;
         me.SetCraftingStation(null);
         MessageHud.instance.m_shown.Clear();
