@@ -10,7 +10,7 @@ public class CompanionTests
 {
     public CompanionTests(GameFixture game) { }
 
-    // A clean player who has never traded with the Bog Witch nor owned a Charter.
+    // A clean player (no Bog Witch recognition, no Charter) looking ahead.
     private static Player Fresh()
     {
         var me = Play.Reset();
