@@ -32,7 +32,7 @@ namespace BELROLIA.RootboundWitch
             ItemDrop frostItem = frost ? frost.GetComponent<ItemDrop>() : null;
             if (frostItem != null)
                 projectile = frostItem.m_itemData.m_shared.m_secondaryAttack;
-            projectile = projectile ?? rootSpell.m_secondaryAttack ?? rootSpell.m_attack;
+            projectile = projectile ?? (rootSpell.m_secondaryAttack?.m_attackProjectile ? rootSpell.m_secondaryAttack : rootSpell.m_attack);
             if (projectile == null)
                 throw new InvalidOperationException("No projectile attack exists from which to build the Crook's secondary cast.");
 
@@ -321,6 +321,13 @@ namespace BELROLIA.RootboundWitch
             if (RootboundMorgenCompanion.IsOurAttack(__instance))
             {
                 RootboundMorgenCompanion.Use(__instance);
+                return false;
+            }
+            if (RootboundCrookSecondary.IsOurSecondary(__instance))
+                RootboundCrookSecondary.Cast(__instance);
+            if (CrookboundRootStaff.IsOurSecondary(__instance))
+            {
+                CrookboundRootStaff.CastField(__instance);
                 return false;
             }
             if (__instance.IsVanillaAttack())
