@@ -1,4 +1,4 @@
-// Stand-in for Valheim's Attack (plain: costs paid at start, a melee hit in front or projectile bursts over time; no animation).
+// Stand-in for Valheim's Attack (plain: ammunition and costs paid at start, a melee hit in front or projectile bursts over time; no animation).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -39,9 +39,21 @@ public class Attack
     {
         m_character = character;
         m_weapon = weapon;
+        string ammoType = weapon != null ? weapon.m_shared.m_ammoType : "";
+        var ammo = ammoType.Length == 0 ? null : character.GetInventory().GetAllItems().Find(i => i.m_shared.m_ammoType == ammoType && i != weapon);
+        if (ammoType.Length > 0 && ammo == null)
+        {
+            character.Message(MessageHud.MessageType.Center, "$msg_outof " + ammoType);
+            return false;
+        }
         float stamina = GetAttackStamina(), eitr = GetAttackEitr(character, weapon), health = GetAttackHealth();
         if (!CanPay(stamina, eitr, health)) return false;
         if (!m_perBurstResourceUsage) Pay(stamina, eitr, health);
+        if (ammo != null)
+        {
+            character.GetInventory().RemoveOneItem(ammo);
+            if (ammo.m_shared.m_attack.m_attackProjectile) m_attackProjectile = ammo.m_shared.m_attack.m_attackProjectile;
+        }
         var t = character.transform;
         m_startEffect.Create(t.position, t.rotation, t);
         m_triggerEffect.Create(t.position, t.rotation, t);
