@@ -72,6 +72,16 @@ public static class Play
         foreach (var piece in new[] { "RootboundMask", "RootboundHarness", "RootboundLeggings" }) Wear(piece, quality);
     }
 
+    // Another mod's Caller set (TiaraOfAgony, ForestSinew, ForestGreaves), added through Jotunn as that mod would add it.
+    public static void WearCallerSet(int quality)
+    {
+        foreach (var (name, donor) in new[] { ("TiaraOfAgony", "HelmetRoot"), ("ForestSinew", "ArmorRootChest"), ("ForestGreaves", "ArmorRootLegs") })
+        {
+            if (!ObjectDB.instance.GetItemPrefab(name)) Jotunn.Managers.ItemManager.Instance.AddItem(new Jotunn.Entities.CustomItem(name, donor));
+            Wear(name, quality);
+        }
+    }
+
     // Holds a button for one frame, lets go, then lets the world run.
     public static void Press(string button, float seconds = 0.5f)
     {

@@ -329,6 +329,19 @@ public class TransformationTests : System.IDisposable
         Assert.False(Has(Me, "Wet"));
     }
 
+    [Fact]
+    public void TheCallerSetJumpsHigher()
+    {
+        Play.Reset();
+        Play.Press("Jump", 0f);
+        float plain = Me.GetVelocity().y;
+        Engine.Run(1f);
+        Play.WearCallerSet(1);
+        Engine.Run(1f);
+        Play.Press("Jump", 0f);
+        Assert.True(Me.GetVelocity().y > plain * 1.1f);
+    }
+
     [Theory]
     [InlineData("Boar", true, true)]
     [InlineData("TentaRoot_wild", true, false)]

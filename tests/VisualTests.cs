@@ -63,16 +63,6 @@ public class VisualTests
 
     private static ItemDrop.ItemData Made(string item) => Play.Me.GetInventory().GetAllItems().Single(i => i.m_dropPrefab.name == item);
 
-    // Another mod's Caller set, added as that mod would add it.
-    private static void WearCallerSet(int quality)
-    {
-        foreach (var (name, donor) in new[] { ("TiaraOfAgony", "HelmetRoot"), ("ForestSinew", "ArmorRootChest"), ("ForestGreaves", "ArmorRootLegs") })
-        {
-            if (!ObjectDB.instance.GetItemPrefab(name)) ItemManager.Instance.AddItem(new CustomItem(name, donor));
-            Play.Wear(name, quality);
-        }
-    }
-
     [Fact]
     public void PetrifiedToolsCraftedAtTheWorkbenchCarryTheirTreatment()
     {
@@ -129,7 +119,7 @@ public class VisualTests
     {
         var me = Play.Reset();
         var original = ObjectDB.instance.GetItemPrefab("ArmorRootChest").GetComponentInChildren<Renderer>(true).sharedMaterial;
-        if (caller) WearCallerSet(quality); else Play.WearFullSet(quality);
+        if (caller) Play.WearCallerSet(quality); else Play.WearFullSet(quality);
         Frames();
         Assert.Equal(state, Zdo(me).GetInt(ArmourKey));
         Assert.Equal(quality, Zdo(me).GetInt("BELROLIA_RootboundSupportTier"));
