@@ -36,6 +36,20 @@ public class ContentTests
         Assert.Equal("The roots refuse worked metal.", Localization.instance.Localize("$msg_rootbound_reject_metal"));
     }
 
+    // J3: the petrified axe's harvest tier (PetrifiedToolTier) fells a Mistlands tree its flint donor cannot scratch.
+    [Theory]
+    [InlineData("PetrifiedRootAxe", true)]
+    [InlineData("AxeFlint", false)]
+    public void PetrifiedAxeChopsWhatItsTierClears(string axe, bool chops)
+    {
+        Play.Reset();
+        Play.Wear(axe);
+        var tree = Play.Spawn<TreeBase>("YggaShoot1", new Vector3(0f, 0f, 1.2f));
+        Play.Press("Attack");
+        Assert.Equal(chops, tree.m_health < 100f);
+        UnityEngine.Object.Destroy(tree.gameObject);
+    }
+
     [Fact]
     public void CraftingAndUpgradingPayOnlyThatQualitysBill()
     {
