@@ -170,12 +170,8 @@ internal static class RootboundContent
             throw new InvalidOperationException(
                 "Rootbound Crook requires live player-cast and StaffGreenRoots attack architectures.");
         var sourceVisual = ReclaimedStaffVisual.CaptureSource(body);
-        var item = new CustomItem(ReclaimedStaffVisual.CreateIsolatedItemPrefab(body, "RootboundCrook"), true);
+        var item = ReclaimedStaff(body, "RootboundCrook", "rootbound_crook", roots);
         var shared = item.ItemDrop.m_itemData.m_shared;
-        shared.m_name = "$item_rootbound_crook";
-        shared.m_description = "$item_rootbound_crook_desc";
-        shared.m_maxQuality = 4;
-        shared.m_skillType = roots.m_skillType;
         // The player cast fires three root projectiles in the draugr-rot palette.
         var primary = cast.Clone();
         primary.m_attackProjectile = roots.m_attack.m_attackProjectile
@@ -191,11 +187,6 @@ internal static class RootboundContent
         DraugrRotVisuals.ApplyToAttack(primary);
         shared.m_attack = primary;
         shared.m_secondaryAttack = CrookboundRootStaff.BuildMergedSecondary(roots);
-        shared.m_damages = roots.m_damages;
-        shared.m_damagesPerLevel = roots.m_damagesPerLevel;
-        shared.m_attackForce = roots.m_attackForce;
-        shared.m_attackStatusEffect = roots.m_attackStatusEffect;
-        shared.m_attackStatusEffectChance = roots.m_attackStatusEffectChance;
         shared.m_hitEffect = roots.m_hitEffect;
         RootboundCrookSecondary.Register(Require("StaffGreenRoots"));
         ReclaimedStaffVisual.Apply(item.ItemPrefab);
@@ -212,19 +203,10 @@ internal static class RootboundContent
         var body = StaffBody();
         var frost = RequireItem("StaffIceShards").m_itemData.m_shared;
         var sourceVisual = ReclaimedStaffVisual.CaptureSource(body);
-        var item = new CustomItem(ReclaimedStaffVisual.CreateIsolatedItemPrefab(body, "FrostedRoot"), true);
+        var item = ReclaimedStaff(body, "FrostedRoot", "frosted_root", frost);
         var shared = item.ItemDrop.m_itemData.m_shared;
-        shared.m_name = "$item_frosted_root";
-        shared.m_description = "$item_frosted_root_desc";
-        shared.m_maxQuality = 4;
-        shared.m_skillType = frost.m_skillType;
         shared.m_attack = FrostedRootAttacks.BuildPrimary(frost.m_attack);
         shared.m_secondaryAttack = FrostedRootAttacks.BuildSecondary(frost.m_attack);
-        shared.m_damages = frost.m_damages;
-        shared.m_damagesPerLevel = frost.m_damagesPerLevel;
-        shared.m_attackForce = frost.m_attackForce;
-        shared.m_attackStatusEffect = frost.m_attackStatusEffect;
-        shared.m_attackStatusEffectChance = frost.m_attackStatusEffectChance;
         FrostedStaffVisual.Apply(item.ItemPrefab);
         RootboundStaffIcons.Apply(shared, RootboundStaffIcon.FrostedRoot);
         sourceVisual.Restore("Frosted Root");
@@ -250,6 +232,23 @@ internal static class RootboundContent
             AddRecipe(item.ItemDrop, "piece_cauldron", food.Bill, false);
         }
         RootboundWitchPlugin.Log.LogInfo("Mossbread, Bilberry Mash and Rootbound Shortcake registered at the cauldron.");
+    }
+
+    // An isolated staff body named as the mod's item, carrying the donor staff's skill and hit.
+    private static CustomItem ReclaimedStaff(GameObject body, string prefab, string token, ItemDrop.ItemData.SharedData donor)
+    {
+        var item = new CustomItem(ReclaimedStaffVisual.CreateIsolatedItemPrefab(body, prefab), true);
+        var shared = item.ItemDrop.m_itemData.m_shared;
+        shared.m_name = "$item_" + token;
+        shared.m_description = "$item_" + token + "_desc";
+        shared.m_maxQuality = 4;
+        shared.m_skillType = donor.m_skillType;
+        shared.m_damages = donor.m_damages;
+        shared.m_damagesPerLevel = donor.m_damagesPerLevel;
+        shared.m_attackForce = donor.m_attackForce;
+        shared.m_attackStatusEffect = donor.m_attackStatusEffect;
+        shared.m_attackStatusEffectChance = donor.m_attackStatusEffectChance;
+        return item;
     }
 
     private static GameObject StaffBody()
