@@ -13,7 +13,6 @@ namespace UnityEngine
         private static readonly List<MonoBehaviour> s_enabled = new List<MonoBehaviour>();
         private static readonly List<(Object obj, float at)> s_destroy = new List<(Object, float)>();
         private static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
-        private static readonly List<(MonoBehaviour owner, string method, float at, float repeat)> s_invokes = new List<(MonoBehaviour, string, float, float)>();
         private static readonly Dictionary<(Type, string), MethodInfo> s_messages = new Dictionary<(Type, string), MethodInfo>();
         private static long s_sequence;
         private static bool s_sorted = true;
@@ -45,7 +44,6 @@ namespace UnityEngine
                 if (b.m_enabledState && !b.m_started) { b.m_started = true; Call(b, "Start"); }
             foreach (var b in behaviours) if (b.m_enabledState) Call(b, "FixedUpdate");
             foreach (var b in behaviours) if (b.m_enabledState) Call(b, "Update");
-            RunInvokes();
             foreach (var c in s_coroutines.ToArray()) if (!c.m_done && c.Ready()) Step(c);
             s_coroutines.RemoveAll(c => c.m_done);
             foreach (var b in behaviours) if (b.m_enabledState) Call(b, "LateUpdate");
@@ -168,10 +166,7 @@ namespace UnityEngine
             c.m_destroyed = true;
             if (c is Collider collider) Physics.s_colliders.Remove(collider);
             if (c is MonoBehaviour mb)
-            {
                 s_coroutines.ForEach(co => { if (co.m_owner == mb) co.m_done = true; });
-                s_invokes.RemoveAll(i => i.owner == mb);
-            }
         }
 
         private static MethodInfo Message(Type type, string name)
@@ -197,21 +192,6 @@ namespace UnityEngine
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
         }
 
-        internal static void Send(GameObject go, string name, object value)
-        {
-            foreach (var b in go.m_components.OfType<MonoBehaviour>().ToArray())
-            {
-                var t = b.GetType();
-                MethodInfo method = null;
-                for (; method == null && t != null && t != typeof(MonoBehaviour); t = t.BaseType)
-                    method = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                        .FirstOrDefault(m => m.Name == name && m.GetParameters().Length <= 1);
-                if (method == null) continue;
-                try { method.Invoke(b, method.GetParameters().Length == 1 ? new[] { value } : null); }
-                catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
-            }
-        }
-
         internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
         {
             var c = new Coroutine(owner, routine);
@@ -224,13 +204,6 @@ namespace UnityEngine
             s_coroutines.Add(c);
             Step(c);
             return c;
-        }
-
-        internal static void StopCoroutine(MonoBehaviour owner, Coroutine routine, IEnumerator enumerator)
-        {
-            foreach (var c in s_coroutines)
-                if (c.m_owner == owner && (routine == null && enumerator == null || c == routine || c.m_stack.Contains(enumerator)))
-                    c.m_done = true;
         }
 
         private static void Step(Coroutine c)
@@ -256,23 +229,6 @@ namespace UnityEngine
             c.m_done = true;
         }
 
-        internal static void Schedule(MonoBehaviour owner, string method, float time, float repeat) =>
-            s_invokes.Add((owner, method, Time.s_time + time, repeat));
-        internal static void CancelInvoke(MonoBehaviour owner, string method) =>
-            s_invokes.RemoveAll(i => i.owner == owner && (method == null || i.method == method));
-        internal static bool IsInvoking(MonoBehaviour owner, string method) => s_invokes.Any(i => i.owner == owner && i.method == method);
-
-        private static void RunInvokes()
-        {
-            var due = s_invokes.Where(i => i.at <= Time.s_time).ToList();
-            s_invokes.RemoveAll(i => i.at <= Time.s_time);
-            foreach (var i in due)
-            {
-                if (i.repeat > 0f) s_invokes.Add((i.owner, i.method, i.at + i.repeat, i.repeat));
-                if (i.owner && i.owner.isActiveAndEnabled) Call(i.owner, i.method);
-            }
-        }
-
         internal static void Report(string line)
         {
             Log.Add(line);
@@ -287,9 +243,6 @@ namespace UnityEngine
         public static float time => s_time;
         public static float deltaTime => s_deltaTime;
         public static float fixedDeltaTime { get => s_fixedDeltaTime; set => s_fixedDeltaTime = value; }
-        public static float fixedTime => s_time;
-        public static float unscaledTime => s_unscaledTime;
-        public static float unscaledDeltaTime => s_deltaTime;
         public static float realtimeSinceStartup => s_unscaledTime;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount => s_frameCount;
@@ -301,17 +254,6 @@ namespace UnityEngine
     {
         internal float m_Seconds;
         public WaitForSeconds(float seconds) => m_Seconds = seconds;
-    }
-
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public virtual void Reset() { }
     }
 
     public sealed class Coroutine : YieldInstruction
@@ -339,19 +281,11 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Engine.Report("[Info   :   Unity] " + message);
-        public static void Log(object message, Object context) => Log(message);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
-        public static void LogWarning(object message) => Engine.Report("[Warning:   Unity] " + message);
-        public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) => Engine.Report("[Error  :   Unity] " + message);
-        public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception exception)
         {
             Engine.Exceptions.Add(exception);
             Engine.Report("[Error  :   Unity] " + exception);
         }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color = default, float duration = 0f) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color = default, float duration = 0f) { }
     }
 }

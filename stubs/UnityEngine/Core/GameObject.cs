@@ -16,10 +16,6 @@ namespace UnityEngine
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, true) { }
-        public GameObject(string name, params Type[] components) : this(name, true)
-        {
-            foreach (var type in components) AddComponent(type);
-        }
 
         internal GameObject(string name, bool inScene)
         {
@@ -30,10 +26,8 @@ namespace UnityEngine
         }
 
         public Transform transform => m_transform;
-        public GameObject gameObject => this;
         public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy => !m_destroyed && m_activeSelf && (m_transform.parent == null || m_transform.parent.gameObject.activeInHierarchy);
-        public bool isStatic { get; set; }
 
         public void SetActive(bool value)
         {
@@ -65,21 +59,12 @@ namespace UnityEngine
 
         public T GetComponent<T>() => m_components.OfType<T>().FirstOrDefault();
         public Component GetComponent(Type type) => m_components.FirstOrDefault(type.IsInstanceOfType);
-        public Component GetComponent(string type) => m_components.FirstOrDefault(c => c.GetType().Name == type);
-        public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
         public T[] GetComponents<T>() => m_components.OfType<T>().ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(m_components.OfType<T>()); }
 
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => Descendants(includeInactive).SelectMany(g => g.m_components.OfType<T>()).FirstOrDefault();
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) =>
-            Descendants(includeInactive).SelectMany(g => g.m_components).FirstOrDefault(type.IsInstanceOfType);
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Descendants(includeInactive).SelectMany(g => g.m_components.OfType<T>()).ToArray();
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => Ancestors(includeInactive).SelectMany(g => g.m_components.OfType<T>()).FirstOrDefault();
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => Ancestors(includeInactive).SelectMany(g => g.m_components.OfType<T>()).ToArray();
 
         internal IEnumerable<GameObject> Descendants(bool includeInactive)
         {
@@ -100,20 +85,6 @@ namespace UnityEngine
         {
             for (var t = m_transform; t != null; t = t.parent)
                 if (includeInactive || t.gameObject.activeInHierarchy) yield return t.gameObject;
-        }
-
-        public void SendMessage(string methodName, object value = null) => Engine.Send(this, methodName, value);
-
-        public static GameObject Find(string name)
-        {
-            foreach (var root in Engine.Roots)
-            {
-                if (!root.activeInHierarchy) continue;
-                if (root.name == name) return root;
-                var found = root.Descendants(false).FirstOrDefault(g => g.name == name);
-                if (found) return found;
-            }
-            return null;
         }
 
         public static GameObject CreatePrimitive(PrimitiveType type)

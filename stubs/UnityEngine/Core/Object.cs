@@ -1,6 +1,5 @@
 // Stand-in for Unity's Object (plain: identity, names, Instantiate by Unity's serialization rules, Destroy).
 using System;
-using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine
@@ -34,37 +33,28 @@ namespace UnityEngine
         public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             (T)Instantiate((Object)original, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            (T)Instantiate((Object)original, position, rotation, parent);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Instantiate((Object)original, parent, false);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
             (T)Instantiate((Object)original, parent, worldPositionStays);
 
         public static Object Instantiate(Object original) => Cloner.Instantiate(original, null, false, null);
-        public static Object Instantiate(Object original, Transform parent) => Instantiate(original, parent, false);
         public static Object Instantiate(Object original, Transform parent, bool worldPositionStays) =>
             Cloner.Instantiate(original, parent, worldPositionStays, null);
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) =>
             Cloner.Instantiate(original, null, true, (position, rotation));
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) =>
-            Cloner.Instantiate(original, parent, true, (position, rotation));
 
         public static void Destroy(Object obj) => Engine.DestroyLater(obj, 0f);
         public static void Destroy(Object obj, float t) => Engine.DestroyLater(obj, t);
         public static void DestroyImmediate(Object obj) => Engine.DestroyNow(obj);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => Engine.DestroyNow(obj);
         public static void DontDestroyOnLoad(Object target) { }
 
         public static T[] FindObjectsOfType<T>() where T : Object => Engine.AllComponents(false).OfType<T>().ToArray();
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Engine.AllComponents(includeInactive).OfType<T>().ToArray();
-        public static T FindObjectOfType<T>() where T : Object => Engine.AllComponents(false).OfType<T>().FirstOrDefault();
     }
 
     [Flags]
     public enum HideFlags
     {
-        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
+        DontSave = 52, HideAndDontSave = 61
     }
 
     [AttributeUsage(AttributeTargets.Field)]
@@ -80,7 +70,6 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
     {
-        public RequireComponent(Type requiredComponent) => m_Type0 = requiredComponent;
         public Type m_Type0;
     }
 }

@@ -10,7 +10,6 @@ namespace UnityEngine
         private static readonly HashSet<(Collider, Collider)> s_ignored = new HashSet<(Collider, Collider)>();
         public const int AllLayers = -1;
         public const int DefaultRaycastLayers = ~(1 << 2);
-        public const int IgnoreRaycastLayer = 1 << 2;
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
 
@@ -18,14 +17,6 @@ namespace UnityEngine
             c && c.enabled && c.gameObject.activeInHierarchy && (layerMask & (1 << c.gameObject.layer)) != 0
             && (!c.isTrigger || qti == QueryTriggerInteraction.Collide || qti == QueryTriggerInteraction.UseGlobal && queriesHitTriggers));
 
-        public static bool Raycast(Vector3 origin, Vector3 direction) => Raycast(origin, direction, out _, Mathf.Infinity);
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo) => Raycast(origin, direction, out hitInfo, Mathf.Infinity);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
@@ -37,25 +28,10 @@ namespace UnityEngine
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Cast(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers) =>
-            RaycastAll(ray.origin, ray.direction, maxDistance, layerMask);
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Fill(Cast(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction), results);
 
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var hits = Cast(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction);
-            hitInfo = hits.Count > 0 ? hits[0] : default;
-            return hits.Count > 0;
-        }
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Cast(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Fill(Cast(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction), results);
 
         private static List<RaycastHit> Cast(Vector3 origin, Vector3 direction, float radius, float maxDistance, int layerMask, QueryTriggerInteraction qti)
         {
@@ -110,24 +86,12 @@ namespace UnityEngine
         public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             OverlapSphere(position, radius, layerMask, queryTriggerInteraction).Length > 0;
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var box = new Bounds(center, halfExtents * 2f);
-            return Live(layerMask, queryTriggerInteraction).Where(c => c.bounds.Intersects(box)).ToArray();
-        }
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default,
-            int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Fill(OverlapBox(center, halfExtents, orientation, layerMask, queryTriggerInteraction), results);
 
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
         {
             if (ignore) s_ignored.Add((collider1, collider2));
             else s_ignored.Remove((collider1, collider2));
         }
-        public static bool GetIgnoreCollision(Collider collider1, Collider collider2) =>
-            s_ignored.Contains((collider1, collider2)) || s_ignored.Contains((collider2, collider1));
-        public static void SyncTransforms() { }
 
         private static int Fill<T>(IList<T> found, T[] results)
         {
@@ -138,7 +102,6 @@ namespace UnityEngine
     }
 
     public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
 
     public struct RaycastHit
     {
@@ -149,15 +112,12 @@ namespace UnityEngine
         public Vector3 normal { get => m_Normal; set => m_Normal = value; }
         public float distance { get => m_Distance; set => m_Distance = value; }
         public Collider collider => m_Collider;
-        public Transform transform => m_Collider ? m_Collider.transform : null;
-        public Rigidbody rigidbody => m_Collider ? m_Collider.attachedRigidbody : null;
     }
 
     public struct ContactPoint
     {
         public Vector3 point { get; internal set; }
         public Vector3 normal { get; internal set; }
-        public Collider thisCollider { get; internal set; }
         public Collider otherCollider { get; internal set; }
     }
 
@@ -171,13 +131,8 @@ namespace UnityEngine
             contacts = new[] { new ContactPoint { point = point, normal = normal, otherCollider = collider } };
         }
         public Collider collider { get; }
-        public GameObject gameObject => collider ? collider.gameObject : null;
-        public Transform transform => collider ? collider.transform : null;
-        public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
         public Vector3 relativeVelocity { get; }
         public ContactPoint[] contacts { get; } = new ContactPoint[0];
-        public int contactCount => contacts.Length;
-        public ContactPoint GetContact(int index) => contacts[index];
     }
 
     public class Collider : Component
@@ -185,10 +140,8 @@ namespace UnityEngine
         private bool m_enabledCollider = true;
         public bool enabled { get => m_enabledCollider; set => m_enabledCollider = value; }
         public bool isTrigger { get; set; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
         public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
 
         internal Bounds LocalBox(Vector3 center, Vector3 size)
         {
@@ -235,34 +188,12 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
         public override Bounds bounds => sharedMesh ? LocalBox(sharedMesh.bounds.center, sharedMesh.bounds.size) : base.bounds;
     }
 
     public class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public bool detectCollisions { get; set; } = true;
-        public bool freezeRotation { get; set; }
-        public float mass { get; set; } = 1f;
-        public float drag { get; set; }
-        public float angularDrag { get; set; } = 0.05f;
-        public Vector3 centerOfMass { get; set; }
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void MovePosition(Vector3 position) => transform.position = position;
-        public void MoveRotation(Quaternion rot) => transform.rotation = rot;
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) =>
-            velocity += mode == ForceMode.Impulse || mode == ForceMode.VelocityChange
-                ? (mode == ForceMode.Impulse ? force / Mathf.Max(mass, 1e-4f) : force)
-                : force * Time.fixedDeltaTime / (mode == ForceMode.Force ? Mathf.Max(mass, 1e-4f) : 1f);
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { }
-        public void WakeUp() { }
-        public void Sleep() { }
-        public bool IsSleeping() => false;
     }
 
     public struct LayerMask
@@ -280,12 +211,7 @@ namespace UnityEngine
             };
             foreach (var (layer, name) in table) s_names[layer] = name;
         }
-        private int m_Mask;
-        public int value { get => m_Mask; set => m_Mask = value; }
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
-        public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
         public static int NameToLayer(string layerName) => System.Array.IndexOf(s_names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_names[layer] ?? "" : "";
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;

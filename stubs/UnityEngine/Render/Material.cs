@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    [Flags] public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, AnyEmissive = 3, EmissiveIsBlack = 4 }
+    [Flags] public enum MaterialGlobalIlluminationFlags { EmissiveIsBlack = 4 }
 
     // One material/property-block value; kind 0 = number, 1 = colour/vector, 2 = texture.
     [Serializable]
@@ -81,12 +81,10 @@ namespace UnityEngine
             CopyPropertiesFromMaterial(source);
         }
 
-        public Shader shader { get => _shader; set => _shader = value; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public int renderQueue { get => queue < 0 ? 2000 : queue; set => queue = value; }
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get => gi; set => gi = value; }
-        public string[] shaderKeywords { get => keywords.ToArray(); set { keywords.Clear(); if (value != null) keywords.AddRange(value); } }
 
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
         public bool HasProperty(int nameID) => ShaderValue.Find(values, nameID) >= 0;
@@ -95,18 +93,9 @@ namespace UnityEngine
         public void SetColor(int nameID, Color value) => ShaderValue.Set(values, nameID, 1, ShaderValue.Of(value), null);
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => ShaderValue.ToColor(ShaderValue.Get(values, nameID).v);
-        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
-        public void SetVector(int nameID, Vector4 value) => ShaderValue.Set(values, nameID, 1, value, null);
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-        public Vector4 GetVector(int nameID) => ShaderValue.Get(values, nameID).v;
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => ShaderValue.Set(values, nameID, 0, new Vector4(value, 0f, 0f, 0f), null);
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => ShaderValue.Get(values, nameID).v.x;
         public void SetInt(string name, int value) => SetFloat(name, value);
-        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
-        public int GetInt(string name) => (int)GetFloat(name);
-        public int GetInt(int nameID) => (int)GetFloat(nameID);
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => ShaderValue.Set(values, nameID, 2, default, value);
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
@@ -114,23 +103,11 @@ namespace UnityEngine
 
         public void EnableKeyword(string keyword) { if (!keywords.Contains(keyword)) keywords.Add(keyword); }
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
 
         public void CopyPropertiesFromMaterial(Material mat)
         {
             values = new List<ShaderValue>(mat.values);
             keywords = new List<string>(mat.keywords);
-        }
-
-        public void SetOverrideTag(string tag, string val)
-        {
-            int i = tags.IndexOf(tag);
-            if (i >= 0 && i % 2 == 0) tags[i + 1] = val; else { tags.Add(tag); tags.Add(val); }
-        }
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "")
-        {
-            for (int i = 0; i < tags.Count; i += 2) if (tags[i] == tag) return tags[i + 1];
-            return defaultValue;
         }
     }
 
@@ -144,17 +121,5 @@ namespace UnityEngine
         public void SetColor(int nameID, Color value) => ShaderValue.Set(values, nameID, 1, ShaderValue.Of(value), null);
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => ShaderValue.ToColor(ShaderValue.Get(values, nameID).v);
-        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
-        public void SetVector(int nameID, Vector4 value) => ShaderValue.Set(values, nameID, 1, value, null);
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-        public Vector4 GetVector(int nameID) => ShaderValue.Get(values, nameID).v;
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public void SetFloat(int nameID, float value) => ShaderValue.Set(values, nameID, 0, new Vector4(value, 0f, 0f, 0f), null);
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => ShaderValue.Get(values, nameID).v.x;
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
-        public void SetTexture(int nameID, Texture value) => ShaderValue.Set(values, nameID, 2, default, value);
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
-        public Texture GetTexture(int nameID) => ShaderValue.Get(values, nameID).tex;
     }
 }

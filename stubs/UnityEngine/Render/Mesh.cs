@@ -33,7 +33,6 @@ namespace UnityEngine
         internal BoneWeight[] weights;
         internal Matrix4x4[] poses;
         internal List<int[]> subs = new List<int[]> { new int[0] };
-        internal Component owner;
         Bounds box;
         IndexFormat format;
 
@@ -48,10 +47,8 @@ namespace UnityEngine
         public Vector2[] uv2 { get => Out(uv1); set => uv1 = In(value); }
         public Vector2[] uv3 { get => Out(uv2x); set => uv2x = In(value); }
         public Vector2[] uv4 { get => Out(uv3x); set => uv3x = In(value); }
-        public Color[] colors { get => Out(cols); set => cols = In(value); }
         public Color32[] colors32 { get => Array.ConvertAll(Out(cols), c => (Color32)c); set => cols = value == null ? null : In(Array.ConvertAll(value, c => (Color)c)); }
         public BoneWeight[] boneWeights { get => Out(weights); set => weights = In(value); }
-        public Matrix4x4[] bindposes { get => Out(poses); set => poses = In(value); }
         public int vertexCount => verts == null ? 0 : verts.Length;
         public Bounds bounds { get => box; set => box = value; }
 
@@ -73,7 +70,6 @@ namespace UnityEngine
 
         public int[] GetTriangles(int submesh) => submesh >= 0 && submesh < subs.Count ? Out(subs[submesh])
             : throw new IndexOutOfRangeException("Specified submesh (" + submesh + ") is out of range. Must be greater or equal to 0 and less than subMeshCount (" + subs.Count + ").");
-        public int[] GetIndices(int submesh) => GetTriangles(submesh);
 
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true)
         {
@@ -119,37 +115,6 @@ namespace UnityEngine
             for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
             norms = In(n);
         }
-
-        public void RecalculateTangents()
-        {
-            int count = vertexCount;
-            var tan = new Vector3[count];
-            var bit = new Vector3[count];
-            if (uv0 != null && uv0.Length == count)
-                foreach (int[] t in subs)
-                    for (int i = 0; i + 2 < t.Length; i += 3)
-                    {
-                        int a = t[i], b = t[i + 1], c = t[i + 2];
-                        Vector3 e1 = verts[b] - verts[a], e2 = verts[c] - verts[a];
-                        Vector2 d1 = uv0[b] - uv0[a], d2 = uv0[c] - uv0[a];
-                        float r = d1.x * d2.y - d2.x * d1.y;
-                        if (r == 0f) continue;
-                        Vector3 s = (e1 * d2.y - e2 * d1.y) / r, u = (e2 * d1.x - e1 * d2.x) / r;
-                        tan[a] += s; tan[b] += s; tan[c] += s; bit[a] += u; bit[b] += u; bit[c] += u;
-                    }
-            var result = new Vector4[count];
-            for (int i = 0; i < count; i++)
-            {
-                Vector3 n = norms != null && i < norms.Length ? norms[i] : Vector3.up;
-                Vector3 t = (tan[i] - n * Vector3.Dot(n, tan[i])).normalized;
-                if (t.sqrMagnitude == 0f) t = Vector3.right;
-                result[i] = new Vector4(t.x, t.y, t.z, Vector3.Dot(Vector3.Cross(n, t), bit[i]) < 0f ? -1f : 1f);
-            }
-            tans = In(result);
-        }
-
-        public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
 
         public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes = true, bool useMatrices = true, bool hasLightmapData = false)
         {
@@ -209,21 +174,5 @@ namespace UnityEngine
         Mesh shared;
 
         public Mesh sharedMesh { get => shared; set => shared = value; }
-
-        // As Unity: the first read gives this filter its own copy of the shared mesh.
-        public Mesh mesh
-        {
-            get
-            {
-                if (!shared || shared.owner != this)
-                {
-                    var copy = new Mesh { owner = this };
-                    if (shared) { copy.CopyFrom(shared); copy.name = shared.name + " Instance"; }
-                    shared = copy;
-                }
-                return shared;
-            }
-            set => shared = value;
-        }
     }
 }

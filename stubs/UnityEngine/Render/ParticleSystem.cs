@@ -2,26 +2,23 @@
 namespace UnityEngine
 {
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
-    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3, RandomColor = 4 }
+    public enum ParticleSystemGradientMode { Color = 0, TwoColors = 2 }
 
     public sealed class ParticleSystem : Component
     {
         internal MinMaxGradient startColor = new MinMaxGradient(Color.white);
-        internal float startSize = 1f, startSpeed = 5f, startLifetime = 5f, simulationSpeed = 1f, duration = 5f, rate = 10f;
-        internal bool loop = true, playOnAwake = true, emitting = true;
-        internal int maxParticles = 1000;
+        internal float startSize = 1f;
+        internal bool emitting = true;
         int state; // 0 untouched (plays on awake), 1 playing, 2 stopped
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
-        public bool isPlaying => state == 1 || state == 0 && playOnAwake && gameObject.activeInHierarchy;
 
         public void Play(bool withChildren = true) { foreach (ParticleSystem p in Family(withChildren)) p.state = 1; }
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
         {
             foreach (ParticleSystem p in Family(withChildren)) p.state = 2;
         }
-        public void Clear(bool withChildren = true) { }
         ParticleSystem[] Family(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
 
         public struct MainModule
@@ -31,13 +28,6 @@ namespace UnityEngine
 
             public MinMaxGradient startColor { get => ps.startColor; set => ps.startColor = value; }
             public float startSizeMultiplier { get => ps.startSize; set => ps.startSize = value; }
-            public float startSpeedMultiplier { get => ps.startSpeed; set => ps.startSpeed = value; }
-            public float startLifetimeMultiplier { get => ps.startLifetime; set => ps.startLifetime = value; }
-            public float simulationSpeed { get => ps.simulationSpeed; set => ps.simulationSpeed = value; }
-            public float duration { get => ps.duration; set => ps.duration = value; }
-            public bool loop { get => ps.loop; set => ps.loop = value; }
-            public bool playOnAwake { get => ps.playOnAwake; set => ps.playOnAwake = value; }
-            public int maxParticles { get => ps.maxParticles; set => ps.maxParticles = value; }
         }
 
         public struct EmissionModule
@@ -46,7 +36,6 @@ namespace UnityEngine
             internal EmissionModule(ParticleSystem system) => ps = system;
 
             public bool enabled { get => ps.emitting; set => ps.emitting = value; }
-            public float rateOverTimeMultiplier { get => ps.rate; set => ps.rate = value; }
         }
 
         public struct MinMaxGradient
@@ -57,8 +46,6 @@ namespace UnityEngine
             public MinMaxGradient(Color color) { m = ParticleSystemGradientMode.Color; min = default; max = color; }
             public MinMaxGradient(Color min, Color max) { m = ParticleSystemGradientMode.TwoColors; this.min = min; this.max = max; }
 
-            public ParticleSystemGradientMode mode { get => m; set => m = value; }
-            public Color color { get => max; set => max = value; }
             public Color colorMin { get => min; set => min = value; }
             public Color colorMax { get => max; set => max = value; }
 

@@ -1,5 +1,4 @@
 // Stand-in for Unity's renderers (plain: they keep materials, property blocks, colours and bounds; nothing is drawn).
-using System;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -11,13 +10,10 @@ namespace UnityEngine
         MaterialPropertyBlock block;
         ShadowCastingMode shadowMode = ShadowCastingMode.On;
         bool receive = true;
-        int order;
 
         public bool enabled { get => on; set => on = value; }
-        public bool isVisible => on && gameObject.activeInHierarchy;
         public ShadowCastingMode shadowCastingMode { get => shadowMode; set => shadowMode = value; }
         public bool receiveShadows { get => receive; set => receive = value; }
-        public int sortingOrder { get => order; set => order = value; }
 
         public Material sharedMaterial
         {
@@ -41,7 +37,6 @@ namespace UnityEngine
         }
 
         internal virtual Mesh BoundsMesh { get { MeshFilter filter = GetComponent<MeshFilter>(); return filter ? filter.sharedMesh : null; } }
-        public Bounds localBounds { get { Mesh mesh = BoundsMesh; return mesh ? mesh.bounds : default; } }
         public Bounds bounds
         {
             get
@@ -79,12 +74,10 @@ namespace UnityEngine
         Mesh shared;
         Transform root;
         Transform[] boneList = new Transform[0];
-        bool offscreen;
 
         public Mesh sharedMesh { get => shared; set => shared = value; }
         public Transform rootBone { get => root; set => root = value; }
         public Transform[] bones { get => (Transform[])boneList.Clone(); set => boneList = value == null ? new Transform[0] : (Transform[])value.Clone(); }
-        public bool updateWhenOffscreen { get => offscreen; set => offscreen = value; }
         internal override Mesh BoundsMesh => shared;
 
         // Plain: the "posed" mesh is the shared mesh's geometry as it is.
@@ -101,29 +94,16 @@ namespace UnityEngine
     public class LineRenderer : Renderer
     {
         Color start = Color.white, end = Color.white;
-        float width = 1f;
-        Vector3[] points = { Vector3.zero, Vector3.forward };
 
         public Color startColor { get => start; set => start = value; }
         public Color endColor { get => end; set => end = value; }
-        public float widthMultiplier { get => width; set => width = value; }
-        public int positionCount { get => points.Length; set => Array.Resize(ref points, Math.Max(0, value)); }
-        public void SetPosition(int index, Vector3 position) => points[index] = position;
-        public Vector3 GetPosition(int index) => points[index];
     }
 
     public class TrailRenderer : Renderer
     {
         Color start = Color.white, end = Color.white;
-        float width = 1f;
-        Vector3[] points = new Vector3[0];
 
         public Color startColor { get => start; set => start = value; }
         public Color endColor { get => end; set => end = value; }
-        public float widthMultiplier { get => width; set => width = value; }
-        public int positionCount => points.Length;
-        public void AddPosition(Vector3 position) { Array.Resize(ref points, points.Length + 1); points[^1] = position; }
-        public void SetPosition(int index, Vector3 position) => points[index] = position;
-        public Vector3 GetPosition(int index) => points[index];
     }
 }

@@ -5,10 +5,10 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, BGRA32 = 14 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7 }
+    public enum FilterMode { Point = 0, Bilinear = 1 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
     public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
     public enum SpriteMeshType { FullRect = 0, Tight = 1 }
 
@@ -37,14 +37,13 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        static Texture2D white, black;
+        static Texture2D white;
 
         private Texture2D() { }
         public Texture2D(int width, int height) => Size(width, height);
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height) { }
 
         public static Texture2D whiteTexture => white ? white : white = Filled("UnityWhite", Color.white);
-        public static Texture2D blackTexture => black ? black : black = Filled("UnityBlack", Color.black);
         static Texture2D Filled(string name, Color color)
         {
             var texture = new Texture2D(4, 4) { name = name };
@@ -52,24 +51,18 @@ namespace UnityEngine
             return texture;
         }
 
-        public bool isReadable => true;
         public Color[] GetPixels() => (Color[])pixels.Clone();
         public void SetPixels(Color[] colors)
         {
             if (colors == null || colors.Length < pixels.Length) throw new ArgumentException("Array size must be at least width*height");
             Array.Copy(colors, pixels, pixels.Length);
         }
-        public Color32[] GetPixels32() => Array.ConvertAll(pixels, c => (Color32)c);
-        public void SetPixels32(Color32[] colors) => SetPixels(colors == null ? null : Array.ConvertAll(colors, c => (Color)c));
         public Color GetPixel(int x, int y) => pixels[Index(x, y)];
-        public void SetPixel(int x, int y, Color color) => pixels[Index(x, y)] = color;
         int Index(int x, int y) => Wrap(y, h) * w + Wrap(x, w);
         int Wrap(int v, int n) => wrapMode == TextureWrapMode.Repeat ? (v % n + n) % n : Math.Clamp(v, 0, n - 1);
 
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
         public bool Reinitialize(int width, int height) { Size(width, height); return true; }
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap) => Reinitialize(width, height);
-        public bool Resize(int width, int height) => Reinitialize(width, height);
 
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
         {
