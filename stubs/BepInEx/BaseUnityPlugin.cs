@@ -74,7 +74,6 @@ namespace BepInEx
         public IEnumerable<BepInDependency> Dependencies { get; }
         public BaseUnityPlugin Instance { get; internal set; }
         public string Location { get; }
-        public string TypeName => Type.FullName;
         public override string ToString() => Metadata.Name + " " + Metadata.Version;
     }
 

@@ -15,10 +15,6 @@ namespace BepInEx.Bootstrap
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
         public static GameObject ManagerObject { get; private set; }
 
-        // Host-only (not BepInEx API): loads the plug-in classes of the given assemblies.
-        public static void LoadPlugins(params Assembly[] assemblies)
-            => LoadPlugins(assemblies.SelectMany(a => a.GetTypes()).Where(t => t.IsDefined(typeof(BepInPlugin), false)).ToArray());
-
         // Host-only (not BepInEx API): loads the given plug-in types in dependency order, as the chainloader does at game start.
         public static void LoadPlugins(params Type[] pluginTypes)
         {

@@ -5,7 +5,7 @@ using UnityEngine;
 namespace BepInEx.Logging
 {
     [Flags]
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+    public enum LogLevel { Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32 }
 
     public class ManualLogSource
     {
@@ -18,7 +18,6 @@ namespace BepInEx.Logging
             lock (Engine.Log) Engine.Report("[" + level.ToString().PadRight(7) + ":" + SourceName.PadLeft(10) + "] " + data);
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogMessage(object data) => Log(LogLevel.Message, data);

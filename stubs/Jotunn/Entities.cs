@@ -12,15 +12,6 @@ namespace Jotunn.Entities
             ItemDrop = ItemPrefab ? ItemPrefab.GetComponent<ItemDrop>() : null;
         }
 
-        public CustomItem(string name, bool addZNetView)
-        {
-            ItemPrefab = PrefabManager.Instance.CreateEmptyPrefab(name, addZNetView);
-            ItemDrop = ItemPrefab.AddComponent<ItemDrop>();
-            ItemDrop.m_itemData ??= new ItemDrop.ItemData();
-            ItemDrop.m_itemData.m_shared ??= new ItemDrop.ItemData.SharedData();
-            ItemDrop.m_itemData.m_shared.m_name = name;
-        }
-
         public CustomItem(GameObject itemPrefab, bool fixReference)
         {
             ItemPrefab = itemPrefab;

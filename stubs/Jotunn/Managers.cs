@@ -53,14 +53,6 @@ namespace Jotunn.Managers
             return source ? CreateClonedPrefab(name, source) : null;
         }
 
-        internal GameObject CreateEmptyPrefab(string name, bool addZNetView)
-        {
-            var prefab = new GameObject(name);
-            prefab.transform.SetParent(Container, false);
-            if (addZNetView) prefab.AddComponent<ZNetView>();
-            return prefab;
-        }
-
         public void AddPrefab(CustomPrefab customPrefab) => TryAddPrefab(customPrefab?.Prefab, customPrefab);
 
         internal bool TryAddPrefab(GameObject prefab, CustomPrefab customPrefab)

@@ -26,6 +26,5 @@ namespace SoftReferenceableAssets
 
         public void WaitForLoadToComplete() { }
         public void HoldReference() => Load();
-        public void Release() => _references = _references > 0 ? _references - 1 : 0;
     }
 }

@@ -8,7 +8,7 @@ using Random = UnityEngine.Random;
 [Serializable]
 public class Attack
 {
-    public enum AttackType { Horizontal, Vertical, Projectile, None, Area, TriggerProjectile }
+    public enum AttackType { Horizontal, Vertical, Projectile }
 
     private const float c_minDuration = 0.3f;
     public AttackType m_attackType;

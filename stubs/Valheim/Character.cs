@@ -4,7 +4,7 @@ using UnityEngine;
 
 public class Character : MonoBehaviour, IDestructible
 {
-    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger, PlayerSpawned }
+    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, Boss = 8, MistlandsMonsters, Dverger, PlayerSpawned }
 
     private static readonly List<Character> s_characters = new List<Character>();
     private static int s_groundMask, s_waterMask;

@@ -10,8 +10,6 @@ public interface IDoodadController
 {
     void OnUseStop(Player player);
     void ApplyControlls(Vector3 moveDir, Vector3 lookDir, bool run, bool autoRun, bool block);
-    Component GetControlledComponent();
-    Vector3 GetPosition();
     bool IsValid();
 }
 
@@ -23,5 +21,4 @@ public interface Interactable
 public interface Hoverable
 {
     string GetHoverText();
-    string GetHoverName();
 }

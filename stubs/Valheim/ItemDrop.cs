@@ -32,8 +32,8 @@ public class ItemDrop : MonoBehaviour
         public enum ItemType
         {
             None = 0, Material = 1, Consumable = 2, OneHandedWeapon = 3, Bow = 4, Shield = 5, Helmet = 6, Chest = 7, Ammo = 9,
-            Customization = 10, Legs = 11, Hands = 12, Trophy = 13, TwoHandedWeapon = 14, Torch = 15, Misc = 16, Shoulder = 17,
-            Utility = 18, Tool = 19, Attach_Atgeir = 20, Fish = 21, TwoHandedWeaponLeft = 22, AmmoNonEquipable = 23, Trinket = 24
+            Legs = 11, Hands = 12, Trophy = 13, TwoHandedWeapon = 14, Torch = 15, Misc = 16, Shoulder = 17,
+            Utility = 18, Tool = 19, Attach_Atgeir = 20, TwoHandedWeaponLeft = 22, Trinket = 24
         }
 
         [Serializable]

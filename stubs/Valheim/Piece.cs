@@ -9,9 +9,8 @@ public class Piece : MonoBehaviour
     public string m_name = "";
     public int m_comfort;
     public ComfortGroup m_comfortGroup;
-    public Requirement[] m_resources = new Requirement[0];
 
-    public enum ComfortGroup { None, Fire, Bed, Banner, Chair, Table, Carpet }
+    public enum ComfortGroup { None, Fire, Chair = 4 }
 
     private void Awake() => s_allPieces.Add(this);
     private void OnDestroy() => s_allPieces.Remove(this);

@@ -33,8 +33,6 @@ public class SEMan
         return clone;
     }
 
-    public bool RemoveStatusEffect(StatusEffect se, bool quiet = false) => se && RemoveStatusEffect(se.NameHash(), quiet);
-
     public bool RemoveStatusEffect(int nameHash, bool quiet = false)
     {
         var effect = GetStatusEffect(nameHash);

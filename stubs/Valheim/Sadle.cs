@@ -3,7 +3,7 @@ using UnityEngine;
 
 public class Sadle : MonoBehaviour, Interactable, IDoodadController
 {
-    private enum Speed { Stop, Walk, Run, Turn, NoChange }
+    private enum Speed { Stop, Walk, Run, Turn }
 
     public string m_hoverText = "";
     public float m_maxUseRange = 10f;
@@ -69,7 +69,5 @@ public class Sadle : MonoBehaviour, Interactable, IDoodadController
         return true;
     }
 
-    public Component GetControlledComponent() => Creature;
-    public Vector3 GetPosition() => transform.position;
     public bool IsValid() => this;
 }

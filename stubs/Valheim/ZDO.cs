@@ -21,10 +21,8 @@ public class ZDO
     public void Set(string name, long value) => m_values[name.GetStableHashCode()] = value;
     public void Set(string name, float value) => m_values[name.GetStableHashCode()] = value;
     public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
-    public void Set(int hash, int value) => m_values[hash] = value;
     public void Set(int hash, bool value) => m_values[hash] = value ? 1 : 0;
     public void Set(int hash, long value) => m_values[hash] = value;
-    public void Set(int hash, float value) => m_values[hash] = value;
 
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => m_values.TryGetValue(hash, out var v) && v is int i ? i : defaultValue;
@@ -43,8 +41,6 @@ public readonly struct ZDOID
     public uint ID { get; }
 
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
-
-    public override string ToString() => UserID + ":" + ID;
 }
 
 public static class ZDOVars

@@ -25,7 +25,6 @@ public class ZNetView : MonoBehaviour
     public bool IsOwner() => GetZDO() != null && m_zdo.IsOwner();
     public void ClaimOwnership() => GetZDO()?.SetOwner(ZNet.GetUID());
 
-    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = f;
 
     public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(ZNet.GetUID(), method, parameters);
