@@ -13,7 +13,6 @@ namespace Backpacks
     public sealed class BackpackDefinition
     {
         public string Name, PrefabName, Description = "", Unique = "none", Station = "Workbench";
-        public float WeightFactor = 1f;
         public int StationLevel = 1, MaxQuality = 1;
         public (int Width, int Height)[] Sizes;
         public Dictionary<string, string> Appearance = new Dictionary<string, string>();
@@ -81,7 +80,6 @@ namespace Backpacks
             var def = new BackpackDefinition { Name = name, PrefabName = new string(name.Where(char.IsLetterOrDigit).ToArray()) };
             def.Description = Text(map, "description") ?? def.Description;
             def.Unique = Text(map, "unique") ?? def.Unique;
-            def.WeightFactor = float.Parse(Text(map, "weight factor") ?? "1", CultureInfo.InvariantCulture);
             foreach (var part in Map(map, "appearance")) def.Appearance[part.Key] = (string)part.Value;
             var crafting = Map(map, "crafting");
             def.Station = Text(crafting, "station") ?? def.Station;

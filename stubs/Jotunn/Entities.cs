@@ -16,12 +16,10 @@ namespace Jotunn.Entities
         {
             ItemPrefab = itemPrefab;
             ItemDrop = itemPrefab ? itemPrefab.GetComponent<ItemDrop>() : null;
-            FixReference = fixReference;
         }
 
         public GameObject ItemPrefab { get; }
         public ItemDrop ItemDrop { get; }
-        public bool FixReference { get; }
     }
 
     public class CustomPrefab
@@ -29,11 +27,9 @@ namespace Jotunn.Entities
         public CustomPrefab(GameObject prefab, bool fixReference)
         {
             Prefab = prefab;
-            FixReference = fixReference;
         }
 
         public GameObject Prefab { get; }
-        public bool FixReference { get; }
     }
 
     public class CustomRecipe
@@ -41,13 +37,9 @@ namespace Jotunn.Entities
         public CustomRecipe(Recipe recipe, bool fixReference, bool fixRequirementReferences)
         {
             Recipe = recipe;
-            FixReference = fixReference;
-            FixRequirementReferences = fixRequirementReferences;
         }
 
         public Recipe Recipe { get; }
-        public bool FixReference { get; }
-        public bool FixRequirementReferences { get; }
     }
 
     public class CustomStatusEffect
@@ -55,11 +47,9 @@ namespace Jotunn.Entities
         public CustomStatusEffect(StatusEffect statusEffect, bool fixReference)
         {
             StatusEffect = statusEffect;
-            FixReference = fixReference;
         }
 
         public StatusEffect StatusEffect { get; }
-        public bool FixReference { get; }
     }
 }
 

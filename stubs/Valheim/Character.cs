@@ -92,8 +92,6 @@ public class Character : MonoBehaviour, IDestructible
         }
         if (m_onGround || m_flying || pos.y > m_maxAirAltitude) m_maxAirAltitude = pos.y;
         transform.position = pos;
-        var body = GetComponent<Rigidbody>();
-        if (body) body.velocity = m_currentVel;
     }
 
     private bool GroundBelow(Vector3 pos, float reach, out float y)

@@ -1,4 +1,4 @@
-// Stand-in for Valheim's Piece with Requirement (plain: build cost, comfort, registry of placed pieces).
+// Stand-in for Valheim's Piece with Requirement (plain: requirement amounts, comfort, registry of placed pieces).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -6,7 +6,6 @@ using UnityEngine;
 public class Piece : MonoBehaviour
 {
     public static readonly List<Piece> s_allPieces = new List<Piece>();
-    public string m_name = "";
     public int m_comfort;
     public ComfortGroup m_comfortGroup;
 

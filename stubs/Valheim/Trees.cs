@@ -48,7 +48,7 @@ public class TreeLog : MonoBehaviour, IDestructible
         foreach (var collider in Physics.OverlapSphere(next, m_radius, ~0, QueryTriggerInteraction.Ignore))
         {
             if (collider.transform.IsChildOf(transform) || collider.gameObject.layer == LayerMask.NameToLayer("terrain") || !m_touched.Add(collider.transform.root)) continue;
-            var info = new Collision(collider, collider.ClosestPoint(next), Vector3.up, m_velocity);
+            var info = new Collision(collider);
             foreach (var impact in GetComponentsInChildren<ImpactEffect>()) impact.OnCollisionEnter(info);
         }
     }

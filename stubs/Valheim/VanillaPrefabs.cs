@@ -85,7 +85,6 @@ public static class VanillaPrefabs
             character.m_name = "$enemy_" + lower;
             Model(Child(go.transform, "Visual/body").gameObject, "*" + lower + "_skin");
         }
-        else if (main is Piece piece) piece.m_name = "$piece_" + lower;
         return main;
     }
 

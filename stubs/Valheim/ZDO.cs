@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 public class ZDO
 {
-    private static uint s_nextId;
     private readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
     public ZDOID m_uid;
     private long m_owner;
@@ -11,7 +10,7 @@ public class ZDO
     public ZDO(long owner)
     {
         m_owner = owner;
-        m_uid = new ZDOID(owner, ++s_nextId);
+        m_uid = new ZDOID(owner);
     }
 
     public bool IsOwner() => m_owner == ZNet.GetUID();
@@ -38,9 +37,8 @@ public readonly struct ZDOID
 {
     public static readonly ZDOID None = default;
     public long UserID { get; }
-    public uint ID { get; }
 
-    public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
+    public ZDOID(long userID) => UserID = userID;
 }
 
 public static class ZDOVars

@@ -114,25 +114,10 @@ namespace UnityEngine
         public Collider collider => m_Collider;
     }
 
-    public struct ContactPoint
-    {
-        public Vector3 point { get; internal set; }
-        public Vector3 normal { get; internal set; }
-        public Collider otherCollider { get; internal set; }
-    }
-
     public class Collision
     {
-        public Collision() { }
-        public Collision(Collider collider, Vector3 point, Vector3 normal, Vector3 relativeVelocity = default)
-        {
-            this.collider = collider;
-            this.relativeVelocity = relativeVelocity;
-            contacts = new[] { new ContactPoint { point = point, normal = normal, otherCollider = collider } };
-        }
+        public Collision(Collider collider) => this.collider = collider;
         public Collider collider { get; }
-        public Vector3 relativeVelocity { get; }
-        public ContactPoint[] contacts { get; } = new ContactPoint[0];
     }
 
     public class Collider : Component
@@ -191,10 +176,7 @@ namespace UnityEngine
         public override Bounds bounds => sharedMesh ? LocalBox(sharedMesh.bounds.center, sharedMesh.bounds.size) : base.bounds;
     }
 
-    public class Rigidbody : Component
-    {
-        public Vector3 velocity { get; set; }
-    }
+    public class Rigidbody : Component { }
 
     public struct LayerMask
     {

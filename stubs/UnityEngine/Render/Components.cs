@@ -1,4 +1,4 @@
-// Stand-in for Unity's Light, AudioSource, AudioClip and Animator (plain: they keep their values; no light, sound or animation).
+// Stand-in for Unity's Light, AudioSource and Animator (plain: they keep their values; no light, sound or animation).
 using System;
 
 namespace UnityEngine
@@ -29,11 +29,10 @@ namespace UnityEngine
     public sealed class AudioSource : Behaviour
     {
         bool looping, onAwake = true;
-        int state; // 0 untouched (plays on awake), 1 playing, 2 stopped
 
         public bool loop { get => looping; set => looping = value; }
         public bool playOnAwake { get => onAwake; set => onAwake = value; }
-        public void Stop() => state = 2;
+        public void Stop() { }
     }
 
     public class Animator : Behaviour

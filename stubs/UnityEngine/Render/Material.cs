@@ -6,11 +6,11 @@ namespace UnityEngine
 {
     [Flags] public enum MaterialGlobalIlluminationFlags { EmissiveIsBlack = 4 }
 
-    // One material/property-block value; kind 0 = number, 1 = colour/vector, 2 = texture.
+    // One material/property-block value: a number or colour/vector in v, or a texture.
     [Serializable]
     internal struct ShaderValue
     {
-        public int id, kind;
+        public int id;
         public Vector4 v;
         public Texture tex;
 
@@ -19,9 +19,9 @@ namespace UnityEngine
             for (int i = 0; i < list.Count; i++) if (list[i].id == id) return i;
             return -1;
         }
-        internal static void Set(List<ShaderValue> list, int id, int kind, Vector4 v, Texture tex)
+        internal static void Set(List<ShaderValue> list, int id, Vector4 v, Texture tex)
         {
-            var value = new ShaderValue { id = id, kind = kind, v = v, tex = tex };
+            var value = new ShaderValue { id = id, v = v, tex = tex };
             int i = Find(list, id);
             if (i < 0) list.Add(value); else list[i] = value;
         }
@@ -90,14 +90,14 @@ namespace UnityEngine
         public bool HasProperty(int nameID) => ShaderValue.Find(values, nameID) >= 0;
 
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-        public void SetColor(int nameID, Color value) => ShaderValue.Set(values, nameID, 1, ShaderValue.Of(value), null);
+        public void SetColor(int nameID, Color value) => ShaderValue.Set(values, nameID, ShaderValue.Of(value), null);
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => ShaderValue.ToColor(ShaderValue.Get(values, nameID).v);
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public void SetFloat(int nameID, float value) => ShaderValue.Set(values, nameID, 0, new Vector4(value, 0f, 0f, 0f), null);
+        public void SetFloat(int nameID, float value) => ShaderValue.Set(values, nameID, new Vector4(value, 0f, 0f, 0f), null);
         public void SetInt(string name, int value) => SetFloat(name, value);
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
-        public void SetTexture(int nameID, Texture value) => ShaderValue.Set(values, nameID, 2, default, value);
+        public void SetTexture(int nameID, Texture value) => ShaderValue.Set(values, nameID, default, value);
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => ShaderValue.Get(values, nameID).tex;
 
@@ -118,7 +118,7 @@ namespace UnityEngine
         public bool isEmpty => values.Count == 0;
         public void Clear() => values.Clear();
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-        public void SetColor(int nameID, Color value) => ShaderValue.Set(values, nameID, 1, ShaderValue.Of(value), null);
+        public void SetColor(int nameID, Color value) => ShaderValue.Set(values, nameID, ShaderValue.Of(value), null);
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => ShaderValue.ToColor(ShaderValue.Get(values, nameID).v);
     }

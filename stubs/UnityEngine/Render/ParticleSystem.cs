@@ -1,25 +1,19 @@
-// Stand-in for Unity's ParticleSystem (plain: the main/emission modules keep their values and play state; no particles).
+// Stand-in for Unity's ParticleSystem (plain: the main/emission modules keep their values; no particles).
 namespace UnityEngine
 {
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
-    public enum ParticleSystemGradientMode { Color = 0, TwoColors = 2 }
 
     public sealed class ParticleSystem : Component
     {
         internal MinMaxGradient startColor = new MinMaxGradient(Color.white);
         internal float startSize = 1f;
         internal bool emitting = true;
-        int state; // 0 untouched (plays on awake), 1 playing, 2 stopped
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
 
-        public void Play(bool withChildren = true) { foreach (ParticleSystem p in Family(withChildren)) p.state = 1; }
-        public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
-        {
-            foreach (ParticleSystem p in Family(withChildren)) p.state = 2;
-        }
-        ParticleSystem[] Family(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
+        public void Play(bool withChildren = true) { }
+        public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting) { }
 
         public struct MainModule
         {
@@ -40,11 +34,10 @@ namespace UnityEngine
 
         public struct MinMaxGradient
         {
-            ParticleSystemGradientMode m;
             Color min, max;
 
-            public MinMaxGradient(Color color) { m = ParticleSystemGradientMode.Color; min = default; max = color; }
-            public MinMaxGradient(Color min, Color max) { m = ParticleSystemGradientMode.TwoColors; this.min = min; this.max = max; }
+            public MinMaxGradient(Color color) { min = default; max = color; }
+            public MinMaxGradient(Color min, Color max) { this.min = min; this.max = max; }
 
             public Color colorMin { get => min; set => min = value; }
             public Color colorMax { get => max; set => max = value; }
