@@ -124,9 +124,7 @@ internal static class RootboundContent
         {
             Require(donor);
             var item = new CustomItem(prefab, donor);
-            var shared = item.ItemDrop.m_itemData.m_shared;
-            shared.m_name = "$item_" + token;
-            shared.m_description = "$item_" + token + "_desc";
+            var shared = Describe(item, token);
             shared.m_maxQuality = 4;
             // The Rootbound full set replaces the donor's set bonus.
             shared.m_setName = string.Empty;
@@ -151,9 +149,7 @@ internal static class RootboundContent
     {
         Require(donor);
         var item = new CustomItem(prefab, donor);
-        var shared = item.ItemDrop.m_itemData.m_shared;
-        shared.m_name = "$item_" + token;
-        shared.m_description = "$item_" + token + "_desc";
+        var shared = Describe(item, token);
         shared.m_maxQuality = 4;
         shared.m_toolTier = Mathf.Max(0, RootboundWitchPlugin.PetrifiedToolTier.Value);
         treatment(item.ItemPrefab);
@@ -222,9 +218,7 @@ internal static class RootboundContent
         {
             Require(food.Donor);
             var item = new CustomItem(food.Prefab, food.Donor);
-            var shared = item.ItemDrop.m_itemData.m_shared;
-            shared.m_name = "$item_" + food.Token;
-            shared.m_description = "$item_" + food.Token + "_desc";
+            var shared = Describe(item, food.Token);
             shared.m_food = food.Health;
             shared.m_foodStamina = food.Stamina;
             shared.m_foodEitr = food.Eitr;
@@ -238,9 +232,7 @@ internal static class RootboundContent
     private static CustomItem ReclaimedStaff(GameObject body, string prefab, string token, ItemDrop.ItemData.SharedData donor)
     {
         var item = new CustomItem(ReclaimedStaffVisual.CreateIsolatedItemPrefab(body, prefab), true);
-        var shared = item.ItemDrop.m_itemData.m_shared;
-        shared.m_name = "$item_" + token;
-        shared.m_description = "$item_" + token + "_desc";
+        var shared = Describe(item, token);
         shared.m_maxQuality = 4;
         shared.m_skillType = donor.m_skillType;
         shared.m_damages = donor.m_damages;
@@ -249,6 +241,15 @@ internal static class RootboundContent
         shared.m_attackStatusEffect = donor.m_attackStatusEffect;
         shared.m_attackStatusEffectChance = donor.m_attackStatusEffectChance;
         return item;
+    }
+
+    // The item's name and description tokens, "$item_<token>" and "$item_<token>_desc".
+    private static ItemDrop.ItemData.SharedData Describe(CustomItem item, string token)
+    {
+        var shared = item.ItemDrop.m_itemData.m_shared;
+        shared.m_name = "$item_" + token;
+        shared.m_description = "$item_" + token + "_desc";
+        return shared;
     }
 
     private static GameObject StaffBody()
