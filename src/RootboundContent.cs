@@ -114,7 +114,7 @@ internal static class RootboundContent
 
     internal static void RegisterDeferredItemContent()
     {
-        if (RootboundWitchPlugin.EnableGaldrCharter.Value)
+        if (RootboundWitchPlugin.EnableGaldrCharter.Value || RootboundWitchPlugin.EnableAnimalKillPenalty.Value)
             RootboundMeatReclamation.Register();
     }
 

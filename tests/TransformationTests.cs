@@ -287,10 +287,15 @@ public class TransformationTests : System.IDisposable
     {
         Play.Reset();
         Play.WearFullSet(quality);
-        var dverger = Play.Spawn<MonsterAI>("Dverger", new Vector3(3f, 0f, 0f));
+        Play.Wear("PetrifiedRootAxe");
+        var dverger = Play.Spawn<MonsterAI>("Dverger", new Vector3(0f, 0f, 1.2f));
         Engine.Run(1f);
         Assert.Equal(marked, Has(Me, "SE_RootboundDvergerMarked"));
-        Assert.Null(dverger.GetTargetCreature());
+        // Struck by the wearer, the Dverger is aggravated: it turns on an unmarked wearer only.
+        Play.Press("Attack");
+        Assert.True(dverger.GetComponent<Character>().GetHealth() < 200f);
+        Assert.Equal(marked ? null : Me, dverger.GetTargetCreature());
+        Assert.Equal(!marked, BaseAI.IsEnemy(Me, dverger.GetComponent<Character>()));
     }
 
     [Theory]

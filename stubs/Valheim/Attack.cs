@@ -153,7 +153,8 @@ public class Attack
             to.y = 0f;
             if (to.sqrMagnitude > 0.01f && Vector3.Angle(forward, to) > m_attackAngle * 0.5f) continue;
             var character = target as Character;
-            if (character && (character.IsDead() || !BaseAI.IsEnemy(m_character, character))) continue;
+            // A player's melee may also strike the Dvergr, who are neutral until hurt.
+            if (character && (character.IsDead() || !(BaseAI.IsEnemy(m_character, character) || (m_character.IsPlayer() && character.m_faction == Character.Faction.Dverger)))) continue;
             var hit = CreateHitData();
             hit.m_point = point;
             hit.m_dir = forward.normalized;

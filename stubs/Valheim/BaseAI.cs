@@ -1,4 +1,4 @@
-// Stand-in for Valheim's BaseAI (plain: who is an enemy by faction and taming, sight by distance, moving toward points, following, idle wandering).
+// Stand-in for Valheim's BaseAI (plain: who is an enemy by faction, taming and aggravation, sight by distance, moving toward points, following, idle wandering).
 using UnityEngine;
 
 public class BaseAI : MonoBehaviour
@@ -9,7 +9,7 @@ public class BaseAI : MonoBehaviour
     protected Character m_character;
     protected ZNetView m_nview;
     protected Tameable m_tamable;
-    protected bool m_alerted;
+    protected bool m_alerted, m_aggravated;
     private float m_idleSoundTimer, m_randomMoveTimer;
     private Vector3 m_spawnPoint, m_randomMoveTarget;
     private bool m_haveRandomMoveTarget;
@@ -40,7 +40,8 @@ public class BaseAI : MonoBehaviour
         if (!a || !b || a == b) return false;
         bool sideA = PlayerSide(a), sideB = PlayerSide(b);
         if (sideA && sideB) return false;
-        if (sideA || sideB) return (sideA ? b : a).m_faction != Character.Faction.Dverger;
+        // The Dvergr stay neutral to the player's side until a player hurts them.
+        if (sideA || sideB) return (sideA ? b : a) is var other && (other.m_faction != Character.Faction.Dverger || (other.GetComponent<BaseAI>() is BaseAI ai && ai && ai.m_aggravated));
         return false;
     }
 
@@ -124,5 +125,9 @@ public class BaseAI : MonoBehaviour
         if (m_nview && m_nview.GetZDO() != null) m_nview.GetZDO().Set("DespawnInDay", despawn);
     }
 
-    public virtual void OnDamaged(HitData hit) => SetAlerted(true);
+    public virtual void OnDamaged(HitData hit)
+    {
+        SetAlerted(true);
+        if (hit.GetAttacker() is Character attacker && attacker && attacker.IsPlayer()) m_aggravated = true;
+    }
 }

@@ -21,7 +21,7 @@ public class Sadle : MonoBehaviour, Interactable, IDoodadController
     {
         var player = character as Player;
         if (repeat || alt || !player || !Creature || HaveValidUser() || Vector3.Distance(player.transform.position, transform.position) > m_maxUseRange) return false;
-        Zdo?.Set(ZDOVars.s_user, player.GetPlayerID());
+        Zdo?.Set(ZDOVars.s_user, player.GetZDOID().UserID);
         m_speed = Speed.Stop;
         player.StartDoodadControl(this);
         player.AttachStart(m_attachPoint ? m_attachPoint : transform, Creature.gameObject, false, false, false, m_attachAnimation, m_detachOffset);
@@ -33,7 +33,7 @@ public class Sadle : MonoBehaviour, Interactable, IDoodadController
         long user = User;
         if (user == 0L) return false;
         foreach (var player in Player.GetAllPlayers())
-            if (player && player.GetPlayerID() == user) return ReferenceEquals(player.GetDoodadController(), this);
+            if (player && player.GetZDOID().UserID == user) return ReferenceEquals(player.GetDoodadController(), this);
         return false;
     }
 
