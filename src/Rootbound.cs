@@ -464,7 +464,7 @@ namespace BELROLIA.RootboundWitch
         private void Update()
         {
             ReadState();
-            if (_expiresAt <= 0f || Time.time < _expiresAt
+            if (_expiresAt <= 0f || ZNet.instance.GetTimeSeconds() < _expiresAt
                 || _character == null || _character.IsDead())
                 return;
             if (_view == null || _view.GetZDO() == null || _view.IsOwner())
@@ -474,7 +474,7 @@ namespace BELROLIA.RootboundWitch
         internal void Assign(Player owner, ItemDrop.ItemData weapon)
         {
             _ownerId = owner.GetPlayerID();
-            _expiresAt = Time.time
+            _expiresAt = (float)ZNet.instance.GetTimeSeconds()
                 + Mathf.Max(5f, RootboundWitchPlugin.CrookboundFieldDuration.Value);
             _damage = weapon.GetDamage();
             if (_view != null && _view.GetZDO() != null)

@@ -134,6 +134,7 @@ public class StaffTests
         float stolen = target.GetMaxHealth() - target.GetHealth();
         Assert.True(stolen > 0f);
         Assert.Equal(1f + 0.2f * stolen, me.GetHealth(), 2);
+        Time.s_time += 1000f; // the roots pass to a client whose own clock runs 1000 s ahead: they keep the world's time
         Engine.Run(24f, 0.1f);
         Assert.Equal(24, FieldRoots());
         Engine.Run(6f, 0.1f);

@@ -1,4 +1,4 @@
-// Host-only (not Valheim API): boots the stand-in world (terrain, MessageHud, Localization, Game, ZNetScene, ObjectDB) and spawns players and prefabs.
+// Host-only (not Valheim API): boots the stand-in world (terrain, ZNet, MessageHud, Localization, Game, ZNetScene, ObjectDB) and spawns players and prefabs.
 using System;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -16,6 +16,7 @@ public static class World
         ground.center = new Vector3(0f, -50f, 0f);
         _ = Localization.instance;
         var main = new GameObject("_GameMain");
+        main.AddComponent<ZNet>();
         main.AddComponent<MessageHud>();
         main.AddComponent<Game>();
         main.AddComponent<ZNetScene>();
