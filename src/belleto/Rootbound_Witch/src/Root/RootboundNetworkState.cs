@@ -236,6 +236,9 @@ namespace BELROLIA.RootboundWitch
         private static readonly AccessTools.FieldRef<Attack, ItemDrop.ItemData>
             AttackWeapon = AccessTools.FieldRefAccess<Attack,
                 ItemDrop.ItemData>("m_weapon");
+        private static readonly AccessTools.FieldRef<Humanoid, bool>
+            IsSecondary = AccessTools.FieldRefAccess<Humanoid, bool>(
+                "m_currentAttackIsSecondary");
 
 
         internal static void Register()
@@ -261,7 +264,7 @@ namespace BELROLIA.RootboundWitch
             if (!RootboundSummonRecall.HasLocalAttackAuthority(owner)) {
                 return;
             }
-            if (attack.m_attackEitr <= 0.001f) {
+            if (IsSecondary(owner)) {
                 if (RootboundModerOwnership.Recall(owner.GetPlayerID())) {
                     RootboundState.Show("$msg_rootbound_moder_recalled");
                 }
