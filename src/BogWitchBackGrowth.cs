@@ -57,6 +57,7 @@ namespace BELROLIA.RootboundWitch
                 return;
             }
 
+            Mesh crownMesh = null, upperMesh = null;
             try
             {
                 List<CombineInstance> branchParts = new List<CombineInstance>();
@@ -115,7 +116,7 @@ namespace BELROLIA.RootboundWitch
                     return;
                 }
 
-                Mesh crownMesh = new Mesh
+                crownMesh = new Mesh
                 {
                     name = "Rootbound_BogWitchBranchCrownMesh",
                     indexFormat = UnityEngine.Rendering.IndexFormat.UInt32
@@ -127,8 +128,9 @@ namespace BELROLIA.RootboundWitch
                 // remain the dangling lower layer. The cutoff is fixed from the combined geometry's
                 // own bounds.
                 float splitY = crownMesh.bounds.min.y + crownMesh.bounds.size.y * 0.38f;
-                Mesh upperMesh = SplitMesh(crownMesh, splitY, false);
+                upperMesh = SplitMesh(crownMesh, splitY, false);
                 Mesh lowerMesh = SplitMesh(crownMesh, splitY, true);
+                UnityEngine.Object.Destroy(crownMesh);
                 PullCentralSpineBranchesForward(upperMesh);
                 LiftDetachedCentralLowerBranch(lowerMesh);
 
@@ -142,6 +144,14 @@ namespace BELROLIA.RootboundWitch
             }
             catch (Exception error)
             {
+                if (crownMesh != null)
+                {
+                    UnityEngine.Object.Destroy(crownMesh);
+                }
+                if (upperMesh != null)
+                {
+                    UnityEngine.Object.Destroy(upperMesh);
+                }
                 if (!_loggedFailure)
                 {
                     RootboundWitchPlugin.Log.LogWarning("Bog Witch branch-only extraction failed safely; gameplay content remains intact: " + error.GetBaseException().Message);
