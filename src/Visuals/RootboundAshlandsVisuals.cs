@@ -225,6 +225,7 @@ internal static class RootboundAshlandsVisuals
     {
         private readonly Player _player;
         private readonly Dictionary<Renderer, Material[]> _originalMaterials = new();
+        private readonly Dictionary<Renderer, Material[]> _charredMaterials = new();
 
         internal AshlandsInstance(Player player)
         {
@@ -247,7 +248,7 @@ internal static class RootboundAshlandsVisuals
                         }
                         Material[] original = renderer.sharedMaterials;
                         _originalMaterials[renderer] = original;
-                        renderer.sharedMaterials = RootboundAshlandsVisuals.BuildExternalCharredMaterials(original);
+                        renderer.sharedMaterials = _charredMaterials[renderer] = RootboundAshlandsVisuals.BuildExternalCharredMaterials(original);
                     }
                 }
             }
@@ -274,6 +275,14 @@ internal static class RootboundAshlandsVisuals
                 renderer.sharedMaterials = original;
             }
             _originalMaterials.Remove(renderer);
+            if (_charredMaterials.TryGetValue(renderer, out Material[] charred))
+            {
+                foreach (Material material in charred.Where(material => material))
+                {
+                    UnityEngine.Object.Destroy(material);
+                }
+            }
+            _charredMaterials.Remove(renderer);
         }
     }
 }
