@@ -22,6 +22,7 @@ internal static class PermafrostVisuals
 
     private static readonly Dictionary<Renderer, MaterialPropertyBlock> Previous = new Dictionary<Renderer, MaterialPropertyBlock>();
     private static readonly Dictionary<Renderer, Material[]> PreviousMaterials = new Dictionary<Renderer, Material[]>();
+    private static readonly Dictionary<Renderer, Material[]> WhiteMaterials = new Dictionary<Renderer, Material[]>();
     private static readonly Dictionary<Renderer, Player> RendererOwners = new Dictionary<Renderer, Player>();
     private static readonly Dictionary<Texture, Texture2D> FrostedTextures = new Dictionary<Texture, Texture2D>();
 
@@ -316,7 +317,7 @@ internal static class PermafrostVisuals
                 PreviousMaterials[renderer!] = originalMaterials;
 
                 // External renderer effects can override block colours, so swap in a white material instance too.
-                renderer.sharedMaterials = BuildWhiteMaterials(originalMaterials);
+                renderer.sharedMaterials = WhiteMaterials[renderer!] = BuildWhiteMaterials(originalMaterials);
             }
 
             MaterialPropertyBlock tint = new MaterialPropertyBlock();
@@ -342,6 +343,14 @@ internal static class PermafrostVisuals
             renderer.sharedMaterials = materials!;
         }
         PreviousMaterials.Remove(renderer);
+        if (WhiteMaterials.TryGetValue(renderer, out Material[]? white))
+        {
+            foreach (Material material in white!.Where(material => material))
+            {
+                UnityEngine.Object.Destroy(material);
+            }
+        }
+        WhiteMaterials.Remove(renderer);
         RendererOwners.Remove(renderer);
     }
 
@@ -515,6 +524,10 @@ internal static class PermafrostVisuals
         {
             if (accent)
             {
+                foreach (MeshFilter filter in accent!.GetComponentsInChildren<MeshFilter>(true))
+                {
+                    UnityEngine.Object.Destroy(filter.sharedMesh);
+                }
                 UnityEngine.Object.Destroy(accent!);
             }
         }
