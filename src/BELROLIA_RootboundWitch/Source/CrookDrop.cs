@@ -22,7 +22,7 @@ internal sealed class RootboundSpiritCallerOwnership : MonoBehaviour
     private BaseAI _ai;
     private Character _character;
     private long _ownerId;
-    private long _collisionOwnerId;
+    private Player _collisionOwner;
     private float _nextUpdate;
     private bool _started;
 
@@ -304,8 +304,7 @@ internal sealed class RootboundSpiritCallerOwnership : MonoBehaviour
 
     private void IgnoreOwnerCollision(Player owner)
     {
-        long ownerId = owner.GetPlayerID();
-        if (_collisionOwnerId == ownerId)
+        if (_collisionOwner == owner)
         {
             return;
         }
@@ -328,7 +327,7 @@ internal sealed class RootboundSpiritCallerOwnership : MonoBehaviour
             }
         }
 
-        _collisionOwnerId = ownerId;
+        _collisionOwner = owner;
     }
 
     private bool IsSoulWarrior()
