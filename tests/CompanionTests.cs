@@ -1,4 +1,4 @@
-// J17-J26: the Bog Witch, the Galdr Charter and the companions, through the player's hands.
+// The Bog Witch, the Galdr Charter and the companions, through the player's hands.
 using System.Collections.Generic;
 using System.Linq;
 using BELROLIA.RootboundWitch;

@@ -36,7 +36,7 @@ public class ContentTests
         Assert.Equal("The roots refuse worked metal.", Localization.instance.Localize("$msg_rootbound_reject_metal"));
     }
 
-    // J3: the petrified axe's harvest tier (PetrifiedToolTier) fells a Mistlands tree its flint donor cannot scratch.
+    // The petrified axe's harvest tier (PetrifiedToolTier) fells a Mistlands tree its flint donor cannot scratch.
     [Theory]
     [InlineData("PetrifiedRootAxe", true)]
     [InlineData("AxeFlint", false)]

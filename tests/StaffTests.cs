@@ -1,4 +1,4 @@
-// J4-J10 and J16: the staffs, the Crookbound field and retaliation, the Fang and the staff tooltips, cast from the player's hands.
+// The staffs, the Crookbound field and retaliation, the Fang and the staff tooltips, cast from the player's hands.
 using System.Collections.Generic;
 using System.Linq;
 using BELROLIA.RootboundWitch;

@@ -1,4 +1,4 @@
-// J1 Start: the plug-in loads after Jotunn and Backpacks, binds its settings, installs the satchel, patches and registers.
+// Start: the plug-in loads after Jotunn and Backpacks, binds its settings, installs the satchel, patches and registers.
 using System;
 using System.Diagnostics;
 using System.IO;

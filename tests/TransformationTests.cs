@@ -1,4 +1,4 @@
-// J11-J14 (foods, charm, wisp, overgrowth) and J27-J32 (the full-set transformation), played through the player's actions.
+// The foods, charm, wisp and overgrowth, and the full-set transformation, played through the player's actions.
 using System.Linq;
 using BELROLIA.RootboundWitch;
 using UnityEngine;

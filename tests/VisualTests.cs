@@ -1,4 +1,4 @@
-// J3 petrified treatment, J14 crown states, J15 Rootbound Satchel, J33 transformation visuals; issue 4's reclaimed staff donor and icon.
+// Petrified treatment, crown states, Rootbound Satchel, transformation visuals, and the reclaimed staff donor and icon.
 using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
