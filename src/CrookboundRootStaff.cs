@@ -413,7 +413,7 @@ namespace BELROLIA.RootboundWitch
                 var projectilePrefab = CrookboundRootStaff.Projectile;
                 if (!owner || !projectilePrefab)
                     yield break;
-                var next = owner.transform.TransformPoint(localMuzzle);
+                var muzzle = owner.transform.TransformPoint(localMuzzle);
                 // Each shot leaves from the owner's muzzle point along the
                 // current look direction, scattered randomly by up to 5 degrees.
                 var forward = owner.GetLookDir().normalized;
@@ -421,12 +421,12 @@ namespace BELROLIA.RootboundWitch
                     forward = fallbackForward;
                 Vector2 spray = UnityEngine.Random.insideUnitCircle * 5f;
                 var direction = Quaternion.Euler(-spray.y, spray.x, 0f) * forward;
-                var next2 = UnityEngine.Object.Instantiate(
-                    projectilePrefab, next, Quaternion.LookRotation(direction));
-                var continuation = next2.GetComponent<CrookboundVolleySeed>();
+                var shot = UnityEngine.Object.Instantiate(
+                    projectilePrefab, muzzle, Quaternion.LookRotation(direction));
+                var continuation = shot.GetComponent<CrookboundVolleySeed>();
                 if (continuation != null)
                     continuation.MarkContinuation();
-                next2.GetComponent<Projectile>().Setup(owner, direction * speed, hitNoise,
+                shot.GetComponent<Projectile>().Setup(owner, direction * speed, hitNoise,
                     hit != null ? hit.Clone() : new HitData(), weapon, ammo);
             }
         }

@@ -333,9 +333,9 @@ internal static class PermafrostVisuals
 
     private static void Restore(Renderer renderer)
     {
-        if (renderer && Previous.TryGetValue(renderer!, out MaterialPropertyBlock? tint))
+        if (renderer && Previous.TryGetValue(renderer!, out MaterialPropertyBlock? original))
         {
-            renderer!.SetPropertyBlock(tint!);
+            renderer!.SetPropertyBlock(original!);
         }
         Previous.Remove(renderer);
         if (renderer && PreviousMaterials.TryGetValue(renderer!, out Material[]? materials))

@@ -368,10 +368,10 @@ internal static class RootboundAbominationFollowDistancePatch
         if (companion != null && companion.HoldAtFollowDistance(go)) return false;
         var moder = __instance != null ? __instance.GetComponent<RootboundModerOwnership>() : null;
         if (moder != null && moder.HoldAtFollowDistance(go)) return false;
-        var brother = __instance != null ? __instance.GetComponent<TearboundTrollOwnership>() : null;
-        if (brother != null && brother.HoldAtFollowDistance(go)) return false;
-        var gjallwarden = __instance != null ? __instance.GetComponent<RootboundGjallOwnership>() : null;
-        if (gjallwarden != null && gjallwarden.HoldAtFollowDistance(go)) return false;
+        var troll = __instance != null ? __instance.GetComponent<TearboundTrollOwnership>() : null;
+        if (troll != null && troll.HoldAtFollowDistance(go)) return false;
+        var gjall = __instance != null ? __instance.GetComponent<RootboundGjallOwnership>() : null;
+        if (gjall != null && gjall.HoldAtFollowDistance(go)) return false;
         var spiritCaller = __instance != null ? __instance.GetComponent<RootboundSpiritCallerOwnership>() : null;
         if (spiritCaller != null && spiritCaller.HoldAtFollowDistance(go)) return false;
         var morgen = __instance != null ? __instance.GetComponent<RootboundMorgenOwnership>() : null;

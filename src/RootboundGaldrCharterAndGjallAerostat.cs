@@ -19,17 +19,17 @@ namespace BELROLIA.RootboundWitch
 
         internal static void Register()
         {
-            var warlockScroll = RootboundContent.FindPrefab("StaffSkeleton") ? "StaffSkeleton" : "StaffFireball";
-            var warlockPrefab = RootboundContent.FindPrefab(warlockScroll);
+            var sourceName = RootboundContent.FindPrefab("StaffSkeleton") ? "StaffSkeleton" : "StaffFireball";
+            var sourcePrefab = RootboundContent.FindPrefab(sourceName);
             var greenRootsPrefab = RootboundContent.FindPrefab("StaffGreenRoots");
-            if (!warlockPrefab || !greenRootsPrefab) throw new InvalidOperationException("A summon-scroll attack source or StaffGreenRoots is missing for the Rootbound Galdr Charter.");
-            var custom = new CustomItem("RootboundGaldrCharter", warlockScroll);
+            if (!sourcePrefab || !greenRootsPrefab) throw new InvalidOperationException("A summon-scroll attack source or StaffGreenRoots is missing for the Rootbound Galdr Charter.");
+            var custom = new CustomItem("RootboundGaldrCharter", sourceName);
             var item = custom.ItemDrop.m_itemData.m_shared;
-            var warlockShared = warlockPrefab.GetComponent<ItemDrop>().m_itemData.m_shared;
-            var charterShared = greenRootsPrefab.GetComponent<ItemDrop>().m_itemData.m_shared;
-            var attack = warlockShared.m_attack.Clone();
+            var sourceShared = sourcePrefab.GetComponent<ItemDrop>().m_itemData.m_shared;
+            var greenRootsShared = greenRootsPrefab.GetComponent<ItemDrop>().m_itemData.m_shared;
+            var attack = sourceShared.m_attack.Clone();
             var axeAttack = RootboundSummonRecall.BuildAxeStrikeAttack();
-            RootboundCharterAbomination.ConfigureSummonAttack(attack, charterShared, RootboundWitchPlugin.CharterAbominationSummonEitr.Value);
+            RootboundCharterAbomination.ConfigureSummonAttack(attack, greenRootsShared, RootboundWitchPlugin.CharterAbominationSummonEitr.Value);
             item.m_name = "$item_rootbound_galdr_charter";
             item.m_description = "$item_rootbound_galdr_charter_desc";
             item.m_maxQuality = 1;

@@ -23,8 +23,8 @@ namespace BELROLIA.RootboundWitch
                 if (candidate != null && candidate.m_saddle != null) { donorObject = candidateObject; donor = candidate; break; }
             }
             if (donor == null) return false;
-            if (!RootboundLivingYoke.TryLocalRendererBounds(companion, companion.GetComponentsInChildren<Renderer>(true), out Bounds massing))
-                massing = new Bounds(new Vector3(0f, 3f, 0f), new Vector3(8f, 6f, 8f));
+            if (!RootboundLivingYoke.TryLocalRendererBounds(companion, companion.GetComponentsInChildren<Renderer>(true), out Bounds bodyBounds))
+                bodyBounds = new Bounds(new Vector3(0f, 3f, 0f), new Vector3(8f, 6f, 8f));
             GameObject yoke = UnityEngine.Object.Instantiate(donor.m_saddle.gameObject, companion.transform, false);
             yoke.name = "RootboundAerostatYoke"; yoke.hideFlags = HideFlags.DontSave;
             yoke.transform.localPosition = Vector3.zero; yoke.transform.localRotation = Quaternion.identity; yoke.transform.localScale = Vector3.one;
@@ -32,17 +32,17 @@ namespace BELROLIA.RootboundWitch
             foreach (var body in yoke.GetComponentsInChildren<Rigidbody>(true)) UnityEngine.Object.DestroyImmediate(body);
             Sadle sadle = yoke.GetComponent<Sadle>() ?? yoke.GetComponentInChildren<Sadle>(true);
             if (sadle == null) { UnityEngine.Object.DestroyImmediate(yoke); return false; }
-            if (RootboundLivingYoke.TryLocalRendererBounds(yoke, yoke.GetComponentsInChildren<Renderer>(true), out Bounds thrall))
+            if (RootboundLivingYoke.TryLocalRendererBounds(yoke, yoke.GetComponentsInChildren<Renderer>(true), out Bounds yokeBounds))
             {
-                float scale = Mathf.Clamp(Mathf.Min(massing.size.x / Mathf.Max(0.05f, thrall.size.x), massing.size.z / Mathf.Max(0.05f, thrall.size.z)) * 0.32f, 0.08f, 5.0f);
+                float scale = Mathf.Clamp(Mathf.Min(bodyBounds.size.x / Mathf.Max(0.05f, yokeBounds.size.x), bodyBounds.size.z / Mathf.Max(0.05f, yokeBounds.size.z)) * 0.32f, 0.08f, 5.0f);
                 yoke.transform.localScale = Vector3.one * scale;
-                Vector3 targetCenter = new Vector3(massing.center.x, massing.max.y + massing.size.y * 0.025f - 1.0f, massing.center.z - massing.size.z * 0.04f);
-                yoke.transform.localPosition = targetCenter - thrall.center * scale;
+                Vector3 targetCenter = new Vector3(bodyBounds.center.x, bodyBounds.max.y + bodyBounds.size.y * 0.025f - 1.0f, bodyBounds.center.z - bodyBounds.size.z * 0.04f);
+                yoke.transform.localPosition = targetCenter - yokeBounds.center * scale;
             }
             var seat = new GameObject("RootboundAerostatSeat");
             seat.hideFlags = HideFlags.DontSave;
             seat.transform.SetParent(companion.transform, false);
-            seat.transform.localPosition = new Vector3(massing.center.x, massing.max.y + massing.size.y * 0.12f - 1.0f, massing.center.z - massing.size.z * 0.03f);
+            seat.transform.localPosition = new Vector3(bodyBounds.center.x, bodyBounds.max.y + bodyBounds.size.y * 0.12f - 1.0f, bodyBounds.center.z - bodyBounds.size.z * 0.03f);
             seat.transform.localRotation = Quaternion.identity;
             seat.AddComponent<RootboundRiderSeatFit>();
             seat.AddComponent<RootboundGjallSurfaceSeatFollower>();

@@ -22,9 +22,9 @@ internal static class RootboundGreydwarfWarbandScroll
     internal static void Register()
     {
         string source = RootboundContent.FindPrefab("StaffSkeleton") ? "StaffSkeleton" : "StaffFireball";
-        GameObject roots = RootboundContent.FindPrefab(source);
+        GameObject sourcePrefab = RootboundContent.FindPrefab(source);
         _greydwarf = RootboundContent.FindPrefab(GreydwarfPrefab);
-        if (!roots || !_greydwarf || !_greydwarf.GetComponent<Character>() || !_greydwarf.GetComponent<ZNetView>())
+        if (!sourcePrefab || !_greydwarf || !_greydwarf.GetComponent<Character>() || !_greydwarf.GetComponent<ZNetView>())
             throw new InvalidOperationException("Greydwarf Muster Scroll requires a summon-item source and the live Greydwarf network prefab.");
 
         _deliveredGreydwarf = RegisterDeliveredGreydwarf();
@@ -135,9 +135,9 @@ internal static class RootboundWarbandArrivalShieldPatch
 {
     private static bool Prefix(Character __instance)
     {
-        RootboundWarbandGreydwarf norns = __instance ? __instance.GetComponent<RootboundWarbandGreydwarf>() : null;
+        RootboundWarbandGreydwarf warbandGreydwarf = __instance ? __instance.GetComponent<RootboundWarbandGreydwarf>() : null;
         TearboundTrollOwnership delivery = __instance ? __instance.GetComponent<TearboundTrollOwnership>() : null;
-        return (!norns || !norns.IsArrivalProtected) && (!delivery || !delivery.IsArrivalProtected || TearboundTrollstav.IsAuthorizedExecutionTarget(__instance));
+        return (!warbandGreydwarf || !warbandGreydwarf.IsArrivalProtected) && (!delivery || !delivery.IsArrivalProtected || TearboundTrollstav.IsAuthorizedExecutionTarget(__instance));
     }
 }
 

@@ -114,14 +114,14 @@ internal static class RootboundKvasturScroll
         string source = RootboundContent.FindPrefab("StaffSkeleton")
             ? "StaffSkeleton"
             : "StaffFireball";
-        GameObject flameSource = RootboundContent.FindPrefab(source);
+        GameObject sourcePrefab = RootboundContent.FindPrefab(source);
         GameObject rootsSource = RootboundContent.FindPrefab("StaffGreenRoots");
-        if (!flameSource || !rootsSource) throw new InvalidOperationException("A summon-scroll attack source or StaffGreenRoots is missing.");
+        if (!sourcePrefab || !rootsSource) throw new InvalidOperationException("A summon-scroll attack source or StaffGreenRoots is missing.");
 
         CustomItem scroll = new("RootboundKvasturScroll", source);
         ItemDrop.ItemData.SharedData shared = scroll.ItemDrop.m_itemData.m_shared;
         ItemDrop.ItemData.SharedData roots = rootsSource.GetComponent<ItemDrop>().m_itemData.m_shared;
-        Attack summon = flameSource.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.Clone();
+        Attack summon = sourcePrefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.Clone();
         Attack axe = RootboundSummonRecall.BuildAxeStrikeAttack();
         ConfigureSummonAttack(summon, roots, 22f);
         shared.m_name = "$item_rootbound_kvastur_scroll";

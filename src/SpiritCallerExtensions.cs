@@ -335,10 +335,10 @@ namespace BELROLIA.RootboundWitch
             }
 
             // Keep the idle warrior quiet: no Talker and no looping audio.
-            Talker imported = clone.GetComponent<Talker>();
-            if (imported != null)
+            Talker talker = clone.GetComponent<Talker>();
+            if (talker != null)
             {
-                UnityEngine.Object.DestroyImmediate(imported);
+                UnityEngine.Object.DestroyImmediate(talker);
             }
             foreach (AudioSource source in clone.GetComponentsInChildren<AudioSource>(true))
             {

@@ -101,9 +101,9 @@ internal sealed class TearboundTrollOwnership : MonoBehaviour
             _character.m_faction = Character.Faction.PlayerSpawned;
         if (_character == null || _view == null || _view.GetZDO() == null || !_view.IsOwner()) return;
 
-        int bossTier = Mathf.Max(1, RootboundWitchPlugin.TearboundTrollLevel.Value);
-        if (_character.GetLevel() != bossTier)
-            _character.SetLevel(bossTier);
+        int level = Mathf.Max(1, RootboundWitchPlugin.TearboundTrollLevel.Value);
+        if (_character.GetLevel() != level)
+            _character.SetLevel(level);
 
         // The ZDO owner heals the troll to full once.
         if (!_view.GetZDO().GetBool(StrengthenedKey))

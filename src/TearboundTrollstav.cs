@@ -580,14 +580,14 @@ namespace BELROLIA.RootboundWitch
 
         private static HitData.DamageTypes TearboundDamagePacket(int quality)
         {
-            float q = 10f * Mathf.Max(0, Mathf.Clamp(quality, 1, 4) - 1);
+            float qualityBonus = 10f * Mathf.Max(0, Mathf.Clamp(quality, 1, 4) - 1);
             return new HitData.DamageTypes
             {
-                m_lightning = Mathf.Max(0f, RootboundWitchPlugin.TearboundLightningDamage.Value) + q,
-                m_fire = Mathf.Max(0f, RootboundWitchPlugin.TearboundFireDamage.Value) + q,
-                m_spirit = Mathf.Max(0f, RootboundWitchPlugin.TearboundSpiritDamage.Value) + q,
-                m_blunt = Mathf.Max(0f, RootboundWitchPlugin.TearboundBluntDamage.Value) + q,
-                m_pierce = Mathf.Max(0f, RootboundWitchPlugin.TearboundPierceDamage.Value) + q
+                m_lightning = Mathf.Max(0f, RootboundWitchPlugin.TearboundLightningDamage.Value) + qualityBonus,
+                m_fire = Mathf.Max(0f, RootboundWitchPlugin.TearboundFireDamage.Value) + qualityBonus,
+                m_spirit = Mathf.Max(0f, RootboundWitchPlugin.TearboundSpiritDamage.Value) + qualityBonus,
+                m_blunt = Mathf.Max(0f, RootboundWitchPlugin.TearboundBluntDamage.Value) + qualityBonus,
+                m_pierce = Mathf.Max(0f, RootboundWitchPlugin.TearboundPierceDamage.Value) + qualityBonus
             };
         }
 
