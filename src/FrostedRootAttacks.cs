@@ -214,7 +214,7 @@ namespace BELROLIA.RootboundWitch
             PrefabManager.Instance.AddPrefab(new CustomPrefab(clone, true));
             _eikthyrLightningProjectile = clone;
             RootboundWitchPlugin.Log.LogInfo(
-                $"Frosted Root Eikthyr secondary registered from {(usesNativeProjectile ? (object)antlerProjectile.name : source.name + " LOS shell + Eikthyr forward shockwave")}.");
+                $"Frosted Root Eikthyr secondary registered from {(usesNativeProjectile ? antlerProjectile.name : source.name + " LOS shell + Eikthyr forward shockwave")}.");
             return clone;
         }
 

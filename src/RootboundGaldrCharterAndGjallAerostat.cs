@@ -309,7 +309,6 @@ namespace BELROLIA.RootboundWitch
                 try
                 {
                     _gjallReference = Jotunn.Managers.AssetManager.Instance.GetSoftReference<GameObject>(path);
-                    _ = _gjallReference;
                     if (!_gjallReference.IsValid) continue;
                     _gjallReference.Load();
                     _gjallReference.WaitForLoadToComplete();

@@ -55,7 +55,7 @@ namespace BELROLIA.RootboundWitch
 
             if (!hold && player != null && nview != null && nview.IsValid() && nview.IsOwner())
             {
-                nview.GetZDO().Set(ZDOVars.s_user, ((Character)player).GetZDOID().UserID);
+                nview.GetZDO().Set(ZDOVars.s_user, player.GetZDOID().UserID);
                 RootboundRiderSeatFit seatFit = saddle.m_attachPoint != null
                     ? saddle.m_attachPoint.GetComponent<RootboundRiderSeatFit>()
                     : null;
@@ -67,7 +67,7 @@ namespace BELROLIA.RootboundWitch
                 player.StartDoodadControl(saddle);
                 if (saddle.m_attachPoint != null)
                 {
-                    ((Character)player).AttachStart(
+                    player.AttachStart(
                         saddle.m_attachPoint,
                         creature.gameObject,
                         hideWeapons: false,

@@ -278,7 +278,7 @@ namespace BELROLIA.RootboundWitch
             }
             if (RootboundModerOwnership.HasLiving(owner.GetPlayerID())) {
                 owner.AddEitr(Mathf.Max(0f,
-                    attack.GetAttackEitr((Character)owner,
+                    attack.GetAttackEitr(owner,
                         AttackWeapon(attack))));
                 RootboundState.Show("$msg_rootbound_moder_already_present");
                 return;

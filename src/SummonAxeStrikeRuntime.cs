@@ -35,8 +35,7 @@ namespace BELROLIA.RootboundWitch
                     fit = new PlayerFit { Player = player, Visual = visual, BaseVisualScale = visual.localScale };
                     Players[player] = fit;
                 }
-                var retainedScale = ScaleFactorFor(player, localPlayer);
-                Apply(fit, retainedScale);
+                Apply(fit, ScaleFactorFor(player, localPlayer));
             }
 
             foreach (var removed in Players.Keys.Where(player => player == null || !current.Contains(player)).ToArray())

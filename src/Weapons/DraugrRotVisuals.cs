@@ -70,8 +70,7 @@ internal static class DraugrRotVisuals
                 {
                     return null;
                 }
-                Material instance = new(material);
-                return instance;
+                return new Material(material);
             }).ToArray();
             foreach (Material material in materials)
             {
