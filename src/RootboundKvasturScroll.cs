@@ -70,7 +70,7 @@ internal static class RootboundKvasturScroll
             _tradeItem = new Trader.TradeItem
             {
                 m_prefab = _scroll, m_stack = 1, m_price = Math.Max(0, RootboundWitchPlugin.KvasturScrollPrice.Value),
-                m_requiredGlobalKey = string.Empty, m_buyKey = "BELROLIA_RootboundKvasturPurchased",
+                m_requiredGlobalKey = string.Empty, m_buyKey = RootboundGaldrCharter.KvasturPurchaseKey,
                 m_incrementKey = string.Empty, m_incrementAmount = 0,
                 m_name = _scroll.m_itemData.m_shared.m_name, m_tooltip = _scroll.m_itemData.m_shared.m_description,
                 m_icon = _scroll.m_itemData.GetIcon(), m_buyPlayerEffects = EmptyTradeEffects()
@@ -79,7 +79,7 @@ internal static class RootboundKvasturScroll
         {
             _tradeItem.m_prefab = _scroll;
             _tradeItem.m_price = Math.Max(0, RootboundWitchPlugin.KvasturScrollPrice.Value);
-            _tradeItem.m_buyKey = "BELROLIA_RootboundKvasturPurchased";
+            _tradeItem.m_buyKey = RootboundGaldrCharter.KvasturPurchaseKey;
             _tradeItem.m_name = _scroll.m_itemData.m_shared.m_name;
             _tradeItem.m_tooltip = _scroll.m_itemData.m_shared.m_description;
             _tradeItem.m_icon = _scroll.m_itemData.GetIcon();

@@ -122,7 +122,7 @@ namespace BELROLIA.RootboundWitch
 
         internal static bool IsPermafrost(Player player)
         {
-            return IsFullSet(player) && MinimumQuality(player) >= 4;
+            return IsFullSet(player) && MinimumQuality(player) >= QualityFour;
         }
 
         internal static int ArmourVisualState(Player player)

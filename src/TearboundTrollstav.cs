@@ -383,7 +383,7 @@ namespace BELROLIA.RootboundWitch
                     "The live Obliterator lightning AOE could not be resolved from either the prefab registry or its full asset path.");
             }
 
-            GameObject red = PrefabManager.Instance.CreateClonedPrefab("TearboundTrollstav_RedObliteratorLightning", source);
+            GameObject red = PrefabManager.Instance.CreateClonedPrefab(LightningPrefab, source);
             bool keptObliteratorDamage = false;
             foreach (Aoe aoe in red.GetComponentsInChildren<Aoe>(true))
             {
