@@ -53,7 +53,7 @@ internal static class RootboundCharterAbomination
             RootboundWitchPlugin.Log.LogError("Galdr Charter summon requested, but the live Abomination prefab could not be loaded.");
             return;
         }
-        if (IsSecondary(caller))
+        if (RootboundSummonRecall.IsSecondary(caller))
         {
             if (RootboundAbominationOwnership.Recall(caller.GetPlayerID()))
                 RootboundState.Show("$msg_rootbound_abomination_recalled");
@@ -145,8 +145,6 @@ internal static class RootboundCharterAbomination
         AccessTools.FieldRefAccess<Attack, Humanoid>("m_character");
     private static readonly AccessTools.FieldRef<Attack, ItemDrop.ItemData> AttackWeapon =
         AccessTools.FieldRefAccess<Attack, ItemDrop.ItemData>("m_weapon");
-    private static readonly AccessTools.FieldRef<Humanoid, bool> IsSecondary =
-        AccessTools.FieldRefAccess<Humanoid, bool>("m_currentAttackIsSecondary");
 }
 
 /// <summary>

@@ -179,7 +179,6 @@ namespace BELROLIA.RootboundWitch
         private const string CompanionPrefab = "RootboundGjallAerostatCompanion";
         private static readonly HarmonyLib.AccessTools.FieldRef<Attack, Humanoid> AttackCharacter = HarmonyLib.AccessTools.FieldRefAccess<Attack, Humanoid>("m_character");
         private static readonly HarmonyLib.AccessTools.FieldRef<Attack, ItemDrop.ItemData> AttackWeapon = HarmonyLib.AccessTools.FieldRefAccess<Attack, ItemDrop.ItemData>("m_weapon");
-        private static readonly HarmonyLib.AccessTools.FieldRef<Humanoid, bool> IsSecondary = HarmonyLib.AccessTools.FieldRefAccess<Humanoid, bool>("m_currentAttackIsSecondary");
         private static GameObject _companion;
         private static SoftReferenceableAssets.SoftReference<GameObject> _gjallReference;
         private static bool _registered;
@@ -200,7 +199,7 @@ namespace BELROLIA.RootboundWitch
             var player = AttackCharacter(attack) as Player;
             if (!RootboundSummonRecall.HasLocalAttackAuthority(player)) return;
             RootboundGaldrCharter.HasHandGaldr(player);
-            if (IsSecondary(player))
+            if (RootboundSummonRecall.IsSecondary(player))
             {
                 if (RootboundGjallOwnership.Recall(player.GetPlayerID())) RootboundState.Show("$msg_rootbound_gjall_recalled");
                 return;

@@ -11,7 +11,6 @@ internal static class RootboundGreydwarfWarbandScroll
 {
     private static readonly AccessTools.FieldRef<Attack, Humanoid> AttackCharacter = AccessTools.FieldRefAccess<Attack, Humanoid>("m_character");
     private static readonly AccessTools.FieldRef<Attack, ItemDrop.ItemData> AttackWeapon = AccessTools.FieldRefAccess<Attack, ItemDrop.ItemData>("m_weapon");
-    private static readonly AccessTools.FieldRef<Humanoid, bool> IsSecondary = AccessTools.FieldRefAccess<Humanoid, bool>("m_currentAttackIsSecondary");
     private const int CreaturesPerCast = 10;
     private const int RecallLimit = 10;
     private const float RecallRadius = 50f;
@@ -54,7 +53,7 @@ internal static class RootboundGreydwarfWarbandScroll
     {
         Player player = AttackCharacter(attack) as Player;
         if (!RootboundSummonRecall.HasLocalAttackAuthority(player)) return false;
-        if (IsSecondary(player)) { Recall(player); return false; }
+        if (RootboundSummonRecall.IsSecondary(player)) { Recall(player); return false; }
         RootboundState.Show("$msg_rootbound_greydwarf_warband_summoned");
         RootboundWitchPlugin.Log.LogInfo("Greydwarf Muster Scroll released ten rewritten Trollstav meteor deliveries; existing warbands were retained.");
         return true;

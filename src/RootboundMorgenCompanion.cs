@@ -15,7 +15,6 @@ namespace BELROLIA.RootboundWitch
         private const string CompanionPrefab = "RootboundMorgenCompanion";
         private static readonly AccessTools.FieldRef<Attack, Humanoid> AttackCharacter = AccessTools.FieldRefAccess<Attack, Humanoid>("m_character");
         private static readonly AccessTools.FieldRef<Attack, ItemDrop.ItemData> AttackWeapon = AccessTools.FieldRefAccess<Attack, ItemDrop.ItemData>("m_weapon");
-        private static readonly AccessTools.FieldRef<Humanoid, bool> IsSecondary = AccessTools.FieldRefAccess<Humanoid, bool>("m_currentAttackIsSecondary");
         private static GameObject _companion;
         private static SoftReference<GameObject> _morgenReference;
         internal static void Register() { RegisterCompanion(); RegisterScroll(); }
@@ -25,7 +24,7 @@ namespace BELROLIA.RootboundWitch
             var player = AttackCharacter(attack) as Player; var item = AttackWeapon(attack);
             if (!RootboundSummonRecall.HasLocalAttackAuthority(player) || item == null) return;
             RootboundGaldrCharter.HasHandGaldr(player);
-            if (IsSecondary(player))
+            if (RootboundSummonRecall.IsSecondary(player))
             {
                 if (RootboundMorgenOwnership.Recall(player.GetPlayerID())) RootboundState.Show("$msg_rootbound_morgen_recalled");
                 return;

@@ -236,9 +236,6 @@ namespace BELROLIA.RootboundWitch
         private static readonly AccessTools.FieldRef<Attack, ItemDrop.ItemData>
             AttackWeapon = AccessTools.FieldRefAccess<Attack,
                 ItemDrop.ItemData>("m_weapon");
-        private static readonly AccessTools.FieldRef<Humanoid, bool>
-            IsSecondary = AccessTools.FieldRefAccess<Humanoid, bool>(
-                "m_currentAttackIsSecondary");
 
 
         internal static void Register()
@@ -264,7 +261,7 @@ namespace BELROLIA.RootboundWitch
             if (!RootboundSummonRecall.HasLocalAttackAuthority(owner)) {
                 return;
             }
-            if (IsSecondary(owner)) {
+            if (RootboundSummonRecall.IsSecondary(owner)) {
                 if (RootboundModerOwnership.Recall(owner.GetPlayerID())) {
                     RootboundState.Show("$msg_rootbound_moder_recalled");
                 }

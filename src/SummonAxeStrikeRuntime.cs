@@ -113,6 +113,8 @@ namespace BELROLIA.RootboundWitch
     {
         private static readonly AccessTools.FieldRef<Attack, Humanoid> AttackCharacter =
             AccessTools.FieldRefAccess<Attack, Humanoid>("m_character");
+        internal static readonly AccessTools.FieldRef<Humanoid, bool> IsSecondary =
+            AccessTools.FieldRefAccess<Humanoid, bool>("m_currentAttackIsSecondary");
         private static readonly System.Reflection.MethodInfo CheckDeath =
             AccessTools.Method(typeof(Character), "CheckDeath");
 
